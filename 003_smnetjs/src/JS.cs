@@ -5,6 +5,10 @@ namespace smnetjs
 {
 	public class JS
 	{
+		public const uint JSPROP_ENUMERATE = 0x01;
+		public const uint JSPROP_READONLY = 0x02;
+		public const uint JSPROP_PERMANENT = 0x04;
+
 		// JS types
 		public enum JSType { JSTYPE_VOID, JSTYPE_OBJECT, JSTYPE_FUNCTION, 
 					JSTYPE_STRING, JSTYPE_NUMBER, JSTYPE_BOOLEAN,

@@ -685,7 +685,7 @@ namespace CallistoScript
         }
 
         /// <summary>
-        /// ScriptLevel 1, 2 and 3 require at least User, Mod or Admin. Level 4 allows only
+        /// ScriptLevel 1, 2 and 3 require at least Mod, Admin or SuperAdmin. Level 4 allows only
         /// local-host users. Any other value is refused.
         /// </summary>
         private bool CanScript(IUser userobj)
@@ -697,13 +697,13 @@ namespace CallistoScript
             switch (Callisto.Script.ScriptLevel)
             {
                 case 1:
-                    return userobj.Level >= ICallisto.UserLevel.User;
+                    return userobj.Level >= ICallisto.AdminLevel.Mod;
 
                 case 2:
-                    return userobj.Level >= ICallisto.UserLevel.Mod;
+                    return userobj.Level >= ICallisto.AdminLevel.Admin;
 
                 case 3:
-                    return userobj.Level >= ICallisto.UserLevel.Admin;
+                    return userobj.Level >= ICallisto.AdminLevel.SuperAdmin;
 
                 case 4:
                     return userobj.IsLocalHost;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using ICallisto;
 using smnetjs;
-using Javascript;
 using CallistoScript.Statics;
 
 namespace CallistoScript
@@ -126,7 +125,7 @@ namespace CallistoScript
                 //remove script users before killing script
                 Pool.FindAll(x => x.Name == script_name).ForEach(x => JSUserPools.RemoveUsersFromScript(x));
 
-                Engine.DestroyScript(script.Scope);
+                Javascript.Engine.DestroyScript(script.Scope);
                 Pool.RemoveAll(x => x.Name == script_name);
                 // Timers are matched by name, so pending callbacks for this script are dropped and
                 // cannot fire later.
@@ -159,7 +158,7 @@ namespace CallistoScript
                 Pool.FindAll(x => x.Name == script_name).ForEach(x => JSUserPools.RemoveUsersFromScript(x));
 
                 //kills the existing script and deletes all timer objects
-                Engine.DestroyScript(tmpScript.Scope);
+                Javascript.Engine.DestroyScript(tmpScript.Scope);
                 Pool.RemoveAll(x => x.Name == script_name);
                 Timers.RemoveAll(x => x.Script == script_name);
             }

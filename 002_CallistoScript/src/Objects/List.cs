@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using ICallisto;
 using smnetjs;
 using CallistoScript.Objects;
-using Javascript;
 
 namespace CallistoScript.Objects
 {

@@ -211,7 +211,7 @@ namespace callisto
 
                     try
                     {
-                        if (p.Msg != UdpMessage.CLIENT_TO_PARENT)
+                        if (p.Msg != ICallisto.ProtoMessage.CLIENT_TO_PARENT)
                         {
                             if (p.Packet.Length > 4040)
                                 throw new Exception();
@@ -267,7 +267,7 @@ namespace callisto
             {
                 try
                 {
-                    if (packet.Msg != UdpMessage.CLIENT_TO_PARENT)
+                    if (packet.Msg != ICallisto.ProtoMessage.CLIENT_TO_PARENT)
                     {
                         if (packet.Packet.Length > 4000)
                             throw new Exception();

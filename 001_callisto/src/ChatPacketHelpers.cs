@@ -541,7 +541,7 @@ namespace callisto
         /// Writes an empty name and leaves out the colour bytes, so this is shorter than the
         /// per-user form.
         /// </summary>
-        public static byte[] CustomFont(AresFont font)
+        public static byte[] CustomFont(ICallisto.AresFont font)
         {
             AresPacketWriter writer = new AresPacketWriter();
             writer.WriteString(String.Empty);

@@ -160,7 +160,7 @@ namespace callisto
         /// Every argument but the last uses the default string form and the last passes false. An
         /// empty array writes only the target and the command ident.
         /// </summary>
-        public static byte[] ServerCommand(string target_name, string command_ident, string[] args)
+        public static byte[] ServerCommand(string target_name, string command_ident, params string[] args)
         {
             AresPacketWriter writer = new AresPacketWriter();
             writer.WriteString(target_name);

@@ -1,0 +1,12 @@
+namespace callisto
+{
+    /// <summary>
+    /// One custom emoticon of a user.
+    /// </summary>
+    class CustomEmoteItem
+    {
+        public string Shortcut;
+        public byte Size;
+        public byte[] Image;
+    }
+}

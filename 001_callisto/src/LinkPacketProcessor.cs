@@ -1,0 +1,16 @@
+using System;
+using ICallisto;
+
+namespace callisto
+{
+    /// <summary>
+    /// Handles every message from the linked room.
+    /// </summary>
+    static class LinkPacketProcessor
+    {
+        public static void Eval(ProtoMessage msg, AresPacketReader packet, uint time)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,5 +1,0 @@
-using Xunit;
-namespace callisto.tests
-{
-    public class SmokeTest { [Fact] public void Runs() { Assert.True(true); } }
-}

@@ -12,5 +12,13 @@ namespace callisto
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// A room asks to link on the chat port (ChatPacketProcessor hands the RequestLink over).
+        /// </summary>
+        public static void RequestLink(UserObject userobj, AresPacketReader packet, uint time)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -31,10 +31,9 @@ namespace callisto
         /// <returns>True if loaded, false if not.</returns>
         public bool LoadPlugin(PluginListboxItem item)
         {
+            bool found = false;
             try
             {
-                CallistoPlugin plugin = new CallistoPlugin();
-                plugin.Name = item.plugin_name;
                 Assembly assembly = Assembly.Load(File.ReadAllBytes(item.path + "\\" + item.plugin_name + ".dll"));
 
                 foreach (Type type in assembly.GetTypes())
@@ -47,10 +46,13 @@ namespace callisto
 
                             if (typeInterface != null)
                             {
+                                // Every plugin class in the DLL gets its own entry and host.
+                                CallistoPlugin plugin = new CallistoPlugin();
+                                plugin.Name = item.plugin_name;
                                 plugin.Plugin = (IPlugin)Activator.CreateInstance(assembly.GetType(type.ToString()));
                                 plugin.Plugin.Host = new CallistoPluginHost(item.path + "\\");
                                 plugins.Add(plugin);
-                                assembly = null;
+                                found = true;
                                 CurrentPlugin = plugin.Name;
                                 try
                                 {
@@ -67,10 +69,10 @@ namespace callisto
                 }
 
                 assembly = null;
-                return true;
             }
             catch { }
-            return false;
+            // A DLL without a plugin class, or one that fails to load, counts as not loaded.
+            return found;
         }
 
         /// <summary>
@@ -79,9 +81,7 @@ namespace callisto
         /// <param name="item">The plugin listbox item</param>
         public void KillPlugin(PluginListboxItem item)
         {
-            CallistoPlugin plugin = plugins.Find(delegate(CallistoPlugin x) { return x.Name == item.plugin_name; });
-
-            if (plugin != null)
+            foreach (CallistoPlugin plugin in plugins.FindAll(delegate(CallistoPlugin x) { return x.Name == item.plugin_name; }))
             {
                 CurrentPlugin = plugin.Name;
                 try
@@ -96,11 +96,17 @@ namespace callisto
                 plugin.Dispose();
                 plugins.RemoveAll(delegate(CallistoPlugin x) { return x.Name == item.plugin_name; });
 
-                // Remove the persistant plugin data from the users.
-                foreach (UserObject userobj in UserPool.Pool)
-                    if (userobj.Connected)
-                        if (userobj.logged_in)
-                            userobj.custom_data_manager.DeleteData(item.plugin_name);
+                // Remove the persistant plugin data from the users (the pools exist once the
+                // server has started).
+                if (UserPool.Pool != null)
+                    foreach (UserObject userobj in UserPool.Pool)
+                        if (userobj.Connected)
+                            if (userobj.logged_in)
+                                userobj.custom_data_manager.DeleteData(item.plugin_name);
+
+                if (WebPool.Pool != null)
+                    foreach (WebUser userobj in WebPool.Pool)
+                        userobj.custom_data_manager.DeleteData(item.plugin_name);
 
                 // Remove the persistant plugin data from the linked users
                 if (CallistoServer.Linker != null)

@@ -89,7 +89,7 @@ namespace callisto
             }
         }
 
-        private CallistoCustomDataManager custom_data_manager = new CallistoCustomDataManager();
+        internal CallistoCustomDataManager custom_data_manager = new CallistoCustomDataManager();
         //: IUser methods here
 
         #region " Custom Data "

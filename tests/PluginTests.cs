@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Net;
 using System.Windows.Forms;
+using ICallisto;
 using Xunit;
 
 namespace callisto.tests
@@ -31,6 +33,45 @@ namespace callisto.tests
         static T Field<T>(object o, string name)
         {
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        [Fact]
+        public void ExamplePluginAnswersARoomEventThroughTheHostAndForgetsItsUserDataOnUnload()
+        {
+            using (TestServer room = new TestServer())
+            using (AresClient client = new AresClient())
+            {
+                PluginListboxItem item = InstallGreeter(room.DataPath, "Greeter");
+                Assert.True(ServerEvents.Plugins.LoadPlugin(item));
+
+                AresPacketWriter login = new AresPacketWriter();
+                login.WriteGuid(Guid.NewGuid());
+                login.WriteBytes(new byte[15]);
+                login.WriteString("alice");
+                login.WriteString("Ares 2.1.1.3035");
+                login.WriteIP(IPAddress.Loopback);
+                login.WriteBytes(new byte[11]);
+                client.Send(ProtoMessage.Login, login);
+                Assert.NotNull(client.WaitFor(ProtoMessage.LoginAck));
+                UserObject alice = Array.Find(UserPool.Pool, u => u.logged_in);
+
+                ServerEvents.OnTextAfter(alice, "!hello");
+                AresPacketReader answer = client.WaitFor(ProtoMessage.Public);
+                Assert.Equal(Settings.BotName, answer.ReadString());
+                Assert.Equal("Hello alice, that was line 1", answer.ReadString());
+
+                ServerEvents.Plugins.KillPlugin(item);
+                Assert.Equal("Greeter unloaded", client.WaitFor(ProtoMessage.NoSuch).ReadString());
+                ServerEvents.OnTextAfter(alice, "!hello");
+                Assert.Null(client.WaitFor(ProtoMessage.Public, 500));
+
+                // Loaded again, it finds none of the user data it kept before.
+                Assert.True(ServerEvents.Plugins.LoadPlugin(item));
+                ServerEvents.OnTextAfter(alice, "!hello");
+                answer = client.WaitFor(ProtoMessage.Public);
+                answer.ReadString();
+                Assert.Equal("Hello alice, that was line 1", answer.ReadString());
+            }
         }
 
         [Fact]

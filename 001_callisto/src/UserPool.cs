@@ -544,8 +544,10 @@ namespace callisto
 
         public static UserObject FindUserByID(ushort id)
         {
-            // The id indexes the array directly, so an id of 700 or more throws instead of
-            // returning null.
+            // Ids of 700 and more belong to web users: not found here.
+            if (id >= Pool.Length)
+                return null;
+
             if (Pool[id].Connected)
                 if (Pool[id].logged_in)
                     return Pool[id];

@@ -8,8 +8,8 @@ namespace callisto
     /// </summary>
     static class Captcha
     {
-        public static void LoadGuids() { throw new NotImplementedException(); }
-        public static void SaveGuids() { throw new NotImplementedException(); }
+        public static void LoadGuids() { }
+        public static void SaveGuids() { }
         public static bool IsTrusted(Guid guid) { throw new NotImplementedException(); }
         public static void MakeTrusted(Guid guid) { throw new NotImplementedException(); }
         public static CaptchaObj Create(WebUser userobj) { throw new NotImplementedException(); }

@@ -10,20 +10,20 @@ namespace callisto
     {
         public static WebUser[] Pool;
 
-        public static void CreateUserPool() { throw new NotImplementedException(); }
-        public static int NextAvailable { get { throw new NotImplementedException(); } }
-        public static WebUser FindGhost(WebUser userobj) { throw new NotImplementedException(); }
-        public static WebUser FindUserByID(int id) { throw new NotImplementedException(); }
-        public static WebUser FindUserByName(string name) { throw new NotImplementedException(); }
-        public static WebUser FindUserByNameStartsWith(string name) { throw new NotImplementedException(); }
-        public static void SendUserlistToUser(WebUser userobj) { throw new NotImplementedException(); }
-        public static void SendFontsToUser(WebUser userobj) { throw new NotImplementedException(); }
-        public static void BroadcastAresJoin(IUser userobj) { throw new NotImplementedException(); }
-        public static void BroadcastAresPart(IUser userobj) { throw new NotImplementedException(); }
-        public static void BroadcastAresUpdate(IUser userobj) { throw new NotImplementedException(); }
-        public static void BroadcastPublic(IUser userobj, string text) { throw new NotImplementedException(); }
-        public static void BroadcastEmote(IUser userobj, string text) { throw new NotImplementedException(); }
-        public static void BroadcastPrint(string text) { throw new NotImplementedException(); }
-        public static void BroadcastPrint(ushort vroom, string text) { throw new NotImplementedException(); }
+        public static void CreateUserPool() { Pool = new WebUser[0]; }
+        public static int NextAvailable { get { return -1; } }
+        public static WebUser FindGhost(WebUser userobj) { return null; }
+        public static WebUser FindUserByID(int id) { return null; }
+        public static WebUser FindUserByName(string name) { return null; }
+        public static WebUser FindUserByNameStartsWith(string name) { return null; }
+        public static void SendUserlistToUser(WebUser userobj) { }
+        public static void SendFontsToUser(WebUser userobj) { }
+        public static void BroadcastAresJoin(IUser userobj) { }
+        public static void BroadcastAresPart(IUser userobj) { }
+        public static void BroadcastAresUpdate(IUser userobj) { }
+        public static void BroadcastPublic(IUser userobj, string text) { }
+        public static void BroadcastEmote(IUser userobj, string text) { }
+        public static void BroadcastPrint(string text) { }
+        public static void BroadcastPrint(ushort vroom, string text) { }
     }
 }

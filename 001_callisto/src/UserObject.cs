@@ -407,8 +407,11 @@ namespace callisto
                 this.SendPacket(ChatPacketHelpers.LoginAck(this));
                 UserPool.SendUserlistToUser(this);
                 UserPool.SendCustomFonts(this);
-                this.BroadcastWithLink(this.avatar != null ? ChatPacketHelpers.Avatar(this) : ChatPacketHelpers.AvatarCleared(this));
-                this.BroadcastWithLink(ChatPacketHelpers.PersonalMessage(this));
+
+                if (this.avatar != null)
+                    UserPool.BroadcastToVroom(this.vroom, ChatPacketHelpers.Avatar(this));
+                if (!String.IsNullOrEmpty(this.personal_message))
+                    UserPool.BroadcastToVroom(this.vroom, ChatPacketHelpers.PersonalMessage(this));
             }
         }
 

@@ -75,7 +75,7 @@ namespace callisto.tests
             c.Send(m, w);
         }
 
-        static AresClient Login(string name, Guid guid = default(Guid), bool wait = true)
+        internal static AresClient Login(string name, Guid guid = default(Guid), bool wait = true)
         {
             AresClient c = new AresClient();
             Send(c, ProtoMessage.Login, guid == Guid.Empty ? Guid.NewGuid() : guid, (ushort)0, (byte)0, (ushort)0, new byte[4],

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Net;
 using System.Windows.Forms;
 using ICallisto;
 using Xunit;
@@ -39,20 +38,10 @@ namespace callisto.tests
         public void ExamplePluginAnswersARoomEventThroughTheHostAndForgetsItsUserDataOnUnload()
         {
             using (TestServer room = new TestServer())
-            using (AresClient client = new AresClient())
+            using (AresClient client = ChatTests.Login("alice"))
             {
                 PluginListboxItem item = InstallGreeter(room.DataPath, "Greeter");
                 Assert.True(ServerEvents.Plugins.LoadPlugin(item));
-
-                AresPacketWriter login = new AresPacketWriter();
-                login.WriteGuid(Guid.NewGuid());
-                login.WriteBytes(new byte[15]);
-                login.WriteString("alice");
-                login.WriteString("Ares 2.1.1.3035");
-                login.WriteIP(IPAddress.Loopback);
-                login.WriteBytes(new byte[11]);
-                client.Send(ProtoMessage.Login, login);
-                Assert.NotNull(client.WaitFor(ProtoMessage.LoginAck));
                 UserObject alice = Array.Find(UserPool.Pool, u => u.logged_in);
 
                 ServerEvents.OnTextAfter(alice, "!hello");

@@ -101,11 +101,11 @@ namespace smnetjs
 
             ConstructorInfo[] ctors = type.GetConstructors(flags);
             if (ctors.Length > 0)
-                constructor = ConstructorCallback(new List<ConstructorInfo>(ctors));
+                constructor = Guard(ConstructorCallback(new List<ConstructorInfo>(ctors)));
             else
-                constructor = ConstructorCallback(null);
+                constructor = Guard(ConstructorCallback(null));
 
-            finalizer = FinalizerCallback();
+            finalizer = Guard(FinalizerCallback());
         }
 
         /// <summary>
@@ -147,8 +147,8 @@ namespace smnetjs
                         if (!String.IsNullOrEmpty(attrs[0].Name))
                             name = attrs[0].Name;
                     }
-                    JSPropertyOp get = GetPropertyCallback(member, _static);
-                    JSPropertyOp set = SetPropertyCallback(member, _static);
+                    JSPropertyOp get = Guard(GetPropertyCallback(member, _static));
+                    JSPropertyOp set = Guard(SetPropertyCallback(member, _static));
                     if (type.IsStatic())
                         props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
                     else
@@ -174,8 +174,8 @@ namespace smnetjs
                         if (!String.IsNullOrEmpty(attrs[0].Name))
                             name = attrs[0].Name;
                     }
-                    JSPropertyOp get = GetPropertyCallback(member, _static);
-                    JSPropertyOp set = SetPropertyCallback(member, _static);
+                    JSPropertyOp get = Guard(GetPropertyCallback(member, _static));
+                    JSPropertyOp set = Guard(SetPropertyCallback(member, _static));
                     if (type.IsStatic())
                         props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
                     else
@@ -188,8 +188,8 @@ namespace smnetjs
                             ParameterInfo[] args = info.GetIndexParameters();
                             if (args.Length == 1)
                             {
-                                getindex = GetIndexPropertyCallback(info);
-                                setindex = SetIndexPropertyCallback(info);
+                                getindex = Guard(GetIndexPropertyCallback(info));
+                                setindex = Guard(SetIndexPropertyCallback(info));
                             }
                             else
                                 props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
@@ -282,7 +282,7 @@ namespace smnetjs
                             flags1 = (ushort) (JS.JSPROP_READONLY | JS.JSPROP_PERMANENT);
                     }
                 }
-                JS.JSFunctionSpec function = new JS.JSFunctionSpec(overload.Key, FunctionCallback(overload.Value), 0, flags1, 0u);
+                JS.JSFunctionSpec function = new JS.JSFunctionSpec(overload.Key, Guard(FunctionCallback(overload.Value)), 0, flags1, 0u);
                 if (_static)
                 {
                     if (!type.IsStatic())
@@ -535,7 +535,7 @@ namespace smnetjs
                         if (property is FieldInfo)
                         {
                             FieldInfo info = (FieldInfo) property;
-                            if (info.IsInitOnly)
+                            if (info.IsInitOnly || info.IsLiteral)
                                 return false;
                             if (!JSConvert.ChangeType(script, ref o, info.FieldType))
                                 return false;
@@ -653,6 +653,27 @@ namespace smnetjs
                         }
                         return true;
                     };
+        }
+
+        /// <summary>
+        /// No managed exception may cross the engine's frames: the callback catches it, fails the
+        /// native call, and JSScript throws it again after that call returns.
+        /// </summary>
+        private JSNative Guard(JSNative f)
+        {
+            return (nint cx, nint obj, uint argc, int[] argv, nint rval) =>
+                { try { return f(cx, obj, argc, argv, rval); } catch (Exception e) { runtime.pending = e; return false; } };
+        }
+
+        private JSPropertyOp Guard(JSPropertyOp f)
+        {
+            return (nint cx, nint obj, int id, nint vp) =>
+                { try { return f(cx, obj, id, vp); } catch (Exception e) { runtime.pending = e; return false; } };
+        }
+
+        private JSFinalizeOp Guard(JSFinalizeOp f)
+        {
+            return (nint cx, nint obj) => { try { f(cx, obj); } catch (Exception e) { runtime.pending = e; } };
         }
 
         /// <summary>
@@ -777,14 +798,14 @@ namespace smnetjs
                     // The params array takes every script value from this position on. The method
                     // returns as soon as it is filled, because nothing can follow a params
                     // parameter.
-                    object[] list = new object[argv.Length - (i - argy)];
                     Type type = arglist[i].ParameterType.GetElementType();
-                    for (int j = i; j < (argv.Length + 1); j++)
+                    Array list = Array.CreateInstance(type, argv.Length - (i - argy));
+                    for (int j = i; j < (argv.Length + argy); j++)
                     {
                         o = argv[j - argy];
                         if (!ConvertParam(script, ref o, type, _explicit))
                             return null;
-                        list[j - i] = o;
+                        list.SetValue(o, j - i);
                     }
                     args[i] = list;
                     return args;
@@ -802,8 +823,7 @@ namespace smnetjs
         {
             if (_explicit)
             {
-                Type ptype = p.GetType();
-                if (ptype != type)
+                if (p == null || p.GetType() != type)
                     return false;
             }
             else if (!JSConvert.ChangeType(script, ref p, type))

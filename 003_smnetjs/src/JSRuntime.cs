@@ -17,6 +17,11 @@ namespace smnetjs
         internal JSErrorReporter reporter;
         internal List<JSPrototype> embedded;
         internal Dictionary<IntPtr, JSScript> scripts;
+        /// <summary>
+        /// An exception caught in a callback from native code; JSScript throws it again once the
+        /// native call has returned.
+        /// </summary>
+        internal Exception pending;
 
         /// <summary>
         /// Default heap limit of 0x2000000 bytes, which is 32 MiB.
@@ -28,7 +33,7 @@ namespace smnetjs
         public JSRuntime (uint maxBytes)
         {
             this.rtptr = JS.JS_Init (maxBytes);
-            this.reporter = new JSErrorReporter (ScriptErrorReport);
+            this.reporter = (cx, msg, report) => { try { ScriptErrorReport (cx, msg, report); } catch (Exception e) { pending = e; } };
             this.embedded = new List<JSPrototype> ();
             this.scripts = new Dictionary<IntPtr, JSScript> ();
         }

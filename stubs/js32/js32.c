@@ -385,8 +385,13 @@ static int32_t this_handle(js32cx *cx, duk_context *ctx)
 
 static int index_key(duk_context *ctx, duk_idx_t idx)
 {
-	const char *k = duk_get_string(ctx, idx);
+	const char *k;
 	long n = 0;
+	if (duk_is_number(ctx, idx)) {
+		double d = duk_get_number(ctx, idx);
+		return (d >= 0 && d <= 0x3FFFFFFF && d == floor(d)) ? (int) d : -1;
+	}
+	k = duk_get_string(ctx, idx);
 	if (k == NULL || !*k || (k[0] == '0' && k[1]))
 		return -1;
 	for (; *k; k++) {

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Sockets;
 
 namespace callisto
@@ -8,9 +9,43 @@ namespace callisto
     /// </summary>
     class UdpListener
     {
-        public void Start() { throw new NotImplementedException(); }
-        public void Stop() { throw new NotImplementedException(); }
-        public void DoTasks(uint time) { throw new NotImplementedException(); }
-        public bool IsFirewall(Socket socket) { throw new NotImplementedException(); }
+        private Socket sock;
+
+        /// <summary>
+        /// Binds the room's port; throws when another program holds it
+        /// </summary>
+        public void Start()
+        {
+            sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false); // Mono shares ports otherwise
+
+            try
+            {
+                sock.Bind(new IPEndPoint(IPAddress.Any, Settings.ServerPort));
+            }
+            catch
+            {
+                sock.Close();
+                sock = null;
+                throw;
+            }
+
+            sock.Blocking = false;
+        }
+
+        public void Stop()
+        {
+            if (sock != null)
+            {
+                try { sock.Close(); }
+                catch { }
+
+                sock = null;
+            }
+        }
+
+        public void DoTasks(uint time) { }
+
+        public bool IsFirewall(Socket socket) { return false; }
     }
 }

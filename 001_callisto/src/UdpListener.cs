@@ -311,7 +311,7 @@ namespace callisto
             AresPacketWriter writer = new AresPacketWriter();
 
             foreach (UdpServerItem s in UdpServerPool.Sorted(UdpSortMethod.SortMostRecentFirst)
-                .Where(x => x.last_seen > 0 && !x.ip.Equals(to.Address)).Take(MAX_LIST))
+                .Where(x => x.last_seen > 0 && !(x.ip.Equals(to.Address) && x.port == to.Port)).Take(MAX_LIST))
             {
                 writer.WriteIP(s.ip);
                 writer.WriteInt16(s.port);

@@ -125,7 +125,7 @@ namespace callisto.tests
             {
                 peer.Send(UdpMessage.OP_SERVERLIST_SENDINFO, peer.Info("Silent"));
                 int sent = 0;
-                while (peer.WaitFor(UdpMessage.OP_SERVERLIST_SENDINFO, 3500) != null) sent++;
+                while (peer.WaitFor(UdpMessage.OP_SERVERLIST_SENDINFO, 2500) != null) sent++;
                 Assert.Equal(3, sent);
                 Assert.Equal(0u, UdpServerPool.Find(IPAddress.Loopback, peer.Port).acks);
             }

@@ -26,7 +26,6 @@ namespace callisto
         private Socket sock;
         private List<UdpDatagram> outbound = new List<UdpDatagram>(); // requests awaiting their reply
         private uint last_second = 0;
-        private uint last_retry = 0;
         private uint last_save = 0;
 
         // tests we run for other servers
@@ -41,7 +40,6 @@ namespace callisto
         private Dictionary<Socket, uint> fw_accepted = new Dictionary<Socket, uint>();
 
         private const int MAX_TRIES = 3;
-        private const uint RETRY_INTERVAL = 2;
         private const uint CONTACT_INTERVAL = 300;
         private const uint FIREWALL_TIMEOUT = 10;
         private const int MAX_LIST = 10;
@@ -105,11 +103,7 @@ namespace callisto
 
             last_second = time;
 
-            if (time >= last_retry + RETRY_INTERVAL)
-            {
-                last_retry = time;
-                RetryDatagrams(time);
-            }
+            RetryDatagrams(time);
 
             ContactNextServer(time);
 
@@ -358,12 +352,11 @@ namespace callisto
         }
 
         /// <summary>
-        /// Sends a request that is sent again until its reply comes, MAX_TRIES times at most
+        /// Sends a request that is sent again until its reply comes, MAX_TRIES times in all
         /// </summary>
         private void Request(IPEndPoint to, UdpMessage msg, byte[] payload)
         {
             UdpDatagram d = new UdpDatagram(to, msg, payload);
-            d.tries = 1;
             outbound.Add(d);
             Send(to, msg, payload);
         }
@@ -394,22 +387,23 @@ namespace callisto
             return true;
         }
 
+        /// <summary>
+        /// Once a second: a request's tries count the seconds it has waited; it is sent again after
+        /// each but the first (which may have begun just after it was sent), and dropped after MAX_TRIES
+        /// </summary>
         private void RetryDatagrams(uint time)
         {
             foreach (UdpDatagram d in outbound.ToArray())
             {
-                if (d.tries >= MAX_TRIES)
+                if (++d.tries > MAX_TRIES)
                 {
                     outbound.Remove(d); // passed over until its next turn
 
                     if (d.Msg == UdpMessage.OP_SERVERLIST_WANTCHECKFIREWALL)
                         fw_next = time + 60;
                 }
-                else
-                {
-                    d.tries++;
+                else if (d.tries > 1)
                     Send(d.Address, d.Msg, d.Packet);
-                }
             }
         }
 

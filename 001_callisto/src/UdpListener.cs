@@ -149,7 +149,7 @@ namespace callisto
 
                 try
                 {
-                    if (sock.Available == 0)
+                    if (!sock.Poll(0, SelectMode.SelectRead)) // not Available: an empty datagram reads as 0
                         return;
 
                     size = sock.ReceiveFrom(buffer, ref ep);

@@ -86,6 +86,8 @@ namespace callisto
             foreach (Socket s in fw_accepted.Keys)
                 s.Close();
 
+            fw_waiting.Clear();
+            fw_running.Clear();
             fw_accepted.Clear();
         }
 

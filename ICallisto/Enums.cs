@@ -121,7 +121,8 @@ namespace ICallisto
         TimedOut = 3,
         LINK_TIMED_OUT = 3,
         CONN_LOST = 4,
-        INVALID_CONNECTION = 5
+        INVALID_CONNECTION = 5,
+        LinkingRefused = 6
     }
 
     public enum CaptchaState

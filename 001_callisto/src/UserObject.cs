@@ -55,6 +55,7 @@ namespace callisto
         internal byte max_uploads;
         internal byte current_queued;
         internal bool local_host;
+        internal List<SharedFileObject> shared_files = new List<SharedFileObject>();
         internal CallistoCustomDataManager custom_data_manager = new CallistoCustomDataManager();
 
         public UserObject()

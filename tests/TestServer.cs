@@ -81,6 +81,11 @@ namespace callisto.tests
             Tcp = new TcpClient("127.0.0.1", Settings.ServerPort);
         }
 
+        public AresClient(TcpClient tcp)
+        {
+            Tcp = tcp;
+        }
+
         public void Send(ProtoMessage msg, AresPacketWriter writer)
         {
             byte[] frame = writer.ToAresPacket(msg);

@@ -217,8 +217,8 @@ namespace callisto
                     name = packet.ReadString();
                     ushort ident = packet.ReadUInt16();
                     packet.ReadByte();                          //0x50
-                    packet.ReadByte();                          //mime
-                    Browse(name, ident, UserPool.FindUserByName(packet.ReadString()));
+                    byte mime = packet.ReadByte();
+                    Browse(name, ident, mime, UserPool.FindUserByName(packet.ReadString()));
                     break;
             }
         }
@@ -322,7 +322,7 @@ namespace callisto
         /// <summary>
         /// A remote user browses one of ours: the answer goes back through the link to them.
         /// </summary>
-        private static void Browse(string from, ushort ident, UserObject target)
+        private static void Browse(string from, ushort ident, byte mime, UserObject target)
         {
             LinkClient link = CallistoServer.Linker;
 
@@ -332,7 +332,7 @@ namespace callisto
                 return;
             }
 
-            List<SharedFileObject> files = target.shared_files;
+            List<SharedFileObject> files = target.shared_files.FindAll(f => mime == 0 || mime == 255 || (byte)f.type == mime);
             link.SendPacket(LinkPacketHelpers.RelayToUser(from, ChatPacketHelpers.StartOfBrowse(ident, (ushort)files.Count)));
 
             foreach (SharedFileObject file in files)

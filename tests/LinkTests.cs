@@ -131,6 +131,8 @@ namespace callisto.tests
                     Send(peer, ChatPacketHelpers.Join(Remote("boss"), true));
                     Settings.AdminLinking = false;
                     Send(peer, LinkPacketHelpers.AdminCommand("boss", "nobody", "kick", "now"));
+                    Send(peer, ChatPacketHelpers.Public("boss", "x"));
+                    Assert.True(spy.Saw("OnTextAfter:boss,x"));
                     Settings.AdminLinking = true;
                     Send(peer, LinkPacketHelpers.AdminCommand("boss", "nobody", "ban", "later"));
                     Assert.True(spy.Saw("OnLinkCommand:boss,ban,,later"));

@@ -55,8 +55,8 @@ namespace callisto
         internal byte max_uploads;
         internal byte current_queued;
         internal bool local_host;
-        internal List<SharedFileObject> shared_files = new List<SharedFileObject>();
         internal CallistoCustomDataManager custom_data_manager = new CallistoCustomDataManager();
+        internal List<SharedFileObject> shared_files = new List<SharedFileObject>();
 
         public UserObject()
         {

@@ -75,7 +75,7 @@ namespace callisto.tests
             c.Send(m, w);
         }
 
-        static AresClient Login(string name, Guid guid = default(Guid), bool wait = true)
+        internal static AresClient Login(string name, Guid guid = default(Guid), bool wait = true)
         {
             AresClient c = new AresClient();
             Send(c, ProtoMessage.Login, guid == Guid.Empty ? Guid.NewGuid() : guid, (ushort)0, (byte)0, (ushort)0, new byte[4],
@@ -87,7 +87,7 @@ namespace callisto.tests
         /// <summary>
         /// Reads until a frame of this id holds the text; false when none comes in time.
         /// </summary>
-        static bool Got(AresClient c, ProtoMessage m, string text, int ms = 3000)
+        internal static bool Got(AresClient c, ProtoMessage m, string text, int ms = 3000)
         {
             for (AresPacketReader r; (r = c.WaitFor(m, ms)) != null; )
                 if (Encoding.UTF8.GetString(r.ReadBytes()).Contains(text)) return true;

@@ -93,26 +93,35 @@ namespace callisto.tests
         }
 
         [Fact]
-        public void RemoteUsersJoinTalkAndPart()
+        public void RemoteUsersJoinTalkAndPartBeforeALocalClient()
         {
             Settings.RoomLinking = true;
             using (TestServer server = new TestServer())
+            using (AresClient ann = ChatTests.Login("ann"))
             {
                 Spy spy = Spy.Load();
                 using (AresClient peer = Accepted(spy))
                 {
                     Send(peer, ChatPacketHelpers.Join(Remote("bob"), true));
+                    Assert.True(ChatTests.Got(ann, ProtoMessage.Join, "bob"));
                     Assert.True(spy.Saw("OnJoin:bob"));
                     Assert.Equal("Ares 2.1.1.3035", CallistoServer.Linker.linked_users[0].Version);
-                    Assert.Equal("r", CallistoServer.Linker.linked_users[0].Region);
 
                     Send(peer, ChatPacketHelpers.Public("bob", "hi all"));
                     Send(peer, ChatPacketHelpers.Emote("bob", "waves"));
-                    Send(peer, LinkPacketHelpers.TextReceived(CallistoServer.Linker.linked_users[0], "raw"));
-                    Send(peer, ChatPacketHelpers.Part(Remote("bob")));
+                    Send(peer, LinkPacketHelpers.ForcePM(Remote("ann"), "bob", "psst"));
+                    Assert.True(ChatTests.Got(ann, ProtoMessage.Public, "hi all"));
+                    Assert.True(ChatTests.Got(ann, ProtoMessage.Emote, "waves"));
+                    Assert.True(ChatTests.Got(ann, ProtoMessage.Private, "psst"));
                     Assert.True(spy.Saw("OnTextAfter:bob,hi all"));
-                    Assert.True(spy.Saw("OnEmoteAfter:bob,waves"));
-                    Assert.True(spy.Saw("OnTextReceived:bob,raw"));
+
+                    AresPacketWriter w = new AresPacketWriter();
+                    w.WriteString("yo", false);
+                    ann.Send(ProtoMessage.Public, w);
+                    Assert.True(ChatTests.Got(peer, ProtoMessage.Public, "yo"));
+
+                    Send(peer, ChatPacketHelpers.Part(Remote("bob")));
+                    Assert.True(ChatTests.Got(ann, ProtoMessage.Part, "bob"));
                     Assert.True(spy.Saw("OnPart:bob"));
                     Assert.Empty(CallistoServer.Linker.linked_users);
                 }

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
-using System.Threading;
 using ICallisto;
 using Xunit;
 
@@ -28,18 +27,16 @@ namespace callisto.tests
             public override IMessage Invoke(IMessage msg)
             {
                 IMethodCallMessage call = (IMethodCallMessage)msg;
-                List<string> args = new List<string>();
-                foreach (object a in call.InArgs)
-                    args.Add(a is IUser ? ((IUser)a).Name : a is ILink ? ((ILink)a).Name : Convert.ToString(a));
+                string[] args = Array.ConvertAll(call.InArgs, a => a is IUser ? ((IUser)a).Name : a is ILink ? ((ILink)a).Name : Convert.ToString(a));
                 lock (calls) calls.Add(call.MethodName + ":" + string.Join(",", args));
                 Type rt = ((MethodInfo)call.MethodBase).ReturnType;
                 object ret = rt == typeof(bool) ? (object)(call.MethodName != "OnFlood") : rt == typeof(string) ? call.InArgs[1] : null;
                 return new ReturnMessage(ret, null, 0, call.LogicalCallContext, call);
             }
 
-            public bool Saw(string entry)
+            public bool Saw(string entry, int ms = 5000)
             {
-                try { TestServer.WaitUntil(() => { lock (calls) return calls.Contains(entry); }); return true; }
+                try { TestServer.WaitUntil(() => { lock (calls) return calls.Exists(c => c.StartsWith(entry)); }, ms); return true; }
                 catch (TimeoutException) { return false; }
             }
 
@@ -59,12 +56,9 @@ namespace callisto.tests
 
         static UserObject Remote(string name)
         {
-            return new UserObject { name = name, version = "Ares 2.1.1.3035", region = "r", external_ip = IPAddress.Parse("10.1.2.3"), level = AdminLevel.Admin };
+            return new UserObject { name = name, version = "Ares 2.1.1.3035", region = "r" };
         }
 
-        /// <summary>
-        /// A remote room that has linked to the test room on its chat port.
-        /// </summary>
         static AresClient Accepted(Spy spy)
         {
             AresClient peer = new AresClient();
@@ -83,10 +77,10 @@ namespace callisto.tests
             Spy spy = Spy.Load();
             using (AresClient peer = Accepted(spy))
             {
-                Assert.True(CallistoServer.Linker.IsLinking);
-                Assert.Equal(LinkMode.Visible, CallistoServer.Linker.Mode);
-                Assert.NotNull(HashlinkHelpers.DecodeHashlink(CallistoServer.Linker.Hashlink));
+                Assert.True(CallistoServer.Linker.IsLinking && CallistoServer.Linker.Mode == LinkMode.Visible);
+                Assert.Equal((ushort)Settings.ServerPort, HashlinkHelpers.DecodeHashlink(CallistoServer.Linker.Hashlink).port);
 
+                peer.Tcp.ReceiveTimeout = 5000;
                 server.Dispose();
                 Assert.Equal(0, peer.Tcp.GetStream().Read(new byte[16], 0, 16));
             }
@@ -114,6 +108,8 @@ namespace callisto.tests
                     Assert.True(ChatTests.Got(ann, ProtoMessage.Emote, "waves"));
                     Assert.True(ChatTests.Got(ann, ProtoMessage.Private, "psst"));
                     Assert.True(spy.Saw("OnTextAfter:bob,hi all"));
+                    Send(peer, ChatPacketHelpers.UpdateUserStatus(Remote("bob")));
+                    Assert.Equal("bob", ann.WaitFor(ProtoMessage.UpdateUserStatus).ReadString());
 
                     AresPacketWriter w = new AresPacketWriter();
                     w.WriteString("yo", false);
@@ -187,14 +183,11 @@ namespace callisto.tests
 
                 using (AresClient peer = new AresClient(remote.AcceptTcpClient()))
                 {
-                    AresPacketReader request = peer.WaitFor(ProtoMessage.RequestLink);
-                    Assert.NotNull(request);
+                    Assert.NotNull(peer.WaitFor(ProtoMessage.RequestLink));
                     Send(peer, LinkPacketHelpers.RequestLinkAckPacket());
                     Assert.NotNull(peer.WaitFor(ProtoMessage.UserListEnd));
-                    Assert.True(host.Linker.IsLinked);
-                    Assert.Equal(LinkMode.Hidden, host.Linker.Mode);
-                    Assert.Equal(Settings.ServerName, host.Linker.Name);
-                    Assert.Equal(port, host.Linker.Port);
+                    Assert.Equal(new object[] { true, LinkMode.Hidden, Settings.ServerName, port },
+                        new object[] { host.Linker.IsLinked, host.Linker.Mode, host.Linker.Name, host.Linker.Port });
 
                     Send(peer, LinkPacketHelpers.LinkError(LinkError.CONN_LOST));
                     Assert.True(spy.Saw("OnLinkError:" + Settings.ServerName + ",CONN_LOST"));
@@ -219,7 +212,7 @@ namespace callisto.tests
 
                 // Nothing listens on this port, so the room never answers.
                 host.Linker.Connect(host.Hashlink.Encode(new ChannelObject { external_ip = IPAddress.Loopback, port = (ushort)TestServer.FreePort() }));
-                TestServer.WaitUntil(() => { lock (spy.calls) return spy.calls.Exists(c => c.StartsWith("OnLinkError:,") && !c.EndsWith("Hashlink") && !c.EndsWith("SelfLink")); }, 20000);
+                Assert.True(spy.Saw("OnLinkError:,CONN_LOST", 20000) || spy.Saw("OnLinkError:,TimedOut", 1));
                 Assert.False(CallistoServer.Linker.IsActive);
             }
         }

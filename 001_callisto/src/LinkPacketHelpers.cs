@@ -54,8 +54,8 @@ namespace callisto
         }
         /// <summary>
         /// Unlike the web user packets, linked users carry their real node ip, node port and admin
-        /// level. Join and Update share this exact layout under other message ids, so change all
-        /// three together.
+        /// level. Join shares this exact layout under another message id, so change both together;
+        /// Update has the name-first layout of an UpdateUserStatus.
         /// </summary>
         public static byte[] UserListItem(LinkedUserObject userobj)
         {
@@ -104,16 +104,12 @@ namespace callisto
         public static byte[] Update(LinkedUserObject userobj)
         {
             AresPacketWriter writer = new AresPacketWriter();
+            writer.WriteString(userobj.name);                   //name
             writer.WriteInt16(userobj.file_count);              //file count
-            writer.WriteInt32(0);                               //shared size (doesn't matter)
-            writer.WriteIP(userobj.external_ip);                //external ip
-            writer.WriteInt16(userobj.dc_port);                 //port
+            writer.WriteByte(userobj.browsable ? (byte)1 : (byte)0);//browsable
             writer.WriteIP(userobj.node_ip);                    //node ip
             writer.WriteInt16(userobj.node_port);               //node port
-            writer.WriteByte(0);                //guid length (0)
-            writer.WriteString(userobj.name);                   //name
-            writer.WriteIP(userobj.local_ip);
-            writer.WriteByte(userobj.browsable ? (byte)1 : (byte)0);//browsable
+            writer.WriteIP(userobj.external_ip);                //external ip
             writer.WriteByte((byte)userobj.level);              //admin level
             writer.WriteByte(userobj.age);                      //age
             writer.WriteByte(userobj.sex);                      //sex

@@ -233,18 +233,20 @@ namespace callisto
             {
                 userobj.SendPacket(LinkPacketHelpers.LinkError(Settings.RoomLinking ?
                     LinkError.RoomAlreadyLinking : LinkError.LinkingRefused));
-                userobj.DispatchOutbound();
                 userobj.Disconnect();
                 return;
             }
 
+            packet.ReadUInt16();                                //count of users
+            ushort protocol = packet.ReadUInt16();
+            ushort port = packet.ReadUInt16();
+            string name = packet.ReadString();
+
             LinkClient link = new LinkClient(userobj.socket, time);
             userobj.socket = null;
-
-            packet.ReadUInt16();                                //count of users
-            link.protocol = packet.ReadUInt16();
-            link.target_port = packet.ReadUInt16();
-            link.room_name = packet.ReadString();
+            link.protocol = protocol;
+            link.target_port = port;
+            link.room_name = name;
             link.BuildHashlink();
             link.logged_in = true;
 

@@ -17,11 +17,6 @@ namespace callisto
     /// </summary>
     class WebPackets
     {
-        /// <summary>
-        /// Shared across calls; here it only supplies frame mask keys.
-        /// </summary>
-        static Random rnd = new Random();
-
         public static byte[] AresUserListItem(WebUser userobj)
         {
             return AresUserListItem(userobj, false);
@@ -249,14 +244,8 @@ namespace callisto
                     }
                 }
                 else packet.Add((byte)(data.Length));
-                // Sets the mask bit on the length byte, so it must run after that byte is added at
-                // index 1.
-                packet[1] = (byte)(packet[1] | 0x80);
-                // Four mask key bytes follow the length, then each payload byte is XORed with
-                // mask[i % 4]; byte 5 uses mask[1].
-                byte[] mask = BitConverter.GetBytes(rnd.Next(int.MaxValue));
-                packet.AddRange(mask);
-                for (int i = 0; i < data.Length; i++) packet.Add((byte)(data[i] ^ mask[i % 4]));
+                // A server never masks its frames (RFC 6455), so the payload follows unmasked.
+                packet.AddRange(data);
                 return packet.ToArray();
             }
         }

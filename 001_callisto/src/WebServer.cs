@@ -380,7 +380,7 @@ namespace callisto
             // cmdText, and it is not echoed.
             if (text.StartsWith("#"))
             {
-                var ccobj = Helpers.EvaluateClientCommandString(text);
+                var ccobj = Helpers.EvaluateClientCommandString(text.Substring(1));
                 if (CallistoServer.Linker.IsLinking && ccobj.tUser != null)
                     if (ccobj.tUser.IsLinked)
                         { CallistoServer.Linker.SendPacket(LinkPacketHelpers.AdminCommand(userobj.name,

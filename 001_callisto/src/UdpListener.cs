@@ -8,9 +8,9 @@ namespace callisto
     /// </summary>
     class UdpListener
     {
-        public void Start() { throw new NotImplementedException(); }
-        public void Stop() { throw new NotImplementedException(); }
-        public void DoTasks(uint time) { throw new NotImplementedException(); }
-        public bool IsFirewall(Socket socket) { throw new NotImplementedException(); }
+        public void Start() { }
+        public void Stop() { }
+        public void DoTasks(uint time) { }
+        public bool IsFirewall(Socket socket) { return false; }
     }
 }

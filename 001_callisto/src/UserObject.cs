@@ -63,22 +63,31 @@ namespace callisto
 
         public UserObject(Socket so, ushort id, uint time)
         {
-            throw new NotImplementedException();
+            this.socket = so; this.id = id; this.spawn_time = time; this.last_update_time = time;
+            this.external_ip = ((IPEndPoint)so.RemoteEndPoint).Address; so.Blocking = false;
         }
+        List<byte[]> tmp_out = new List<byte[]>();
 
         public bool Connected { get { return this.socket != null; } }
 
-        public bool IsHTML5 { get { throw new NotImplementedException(); } }
+        public bool IsHTML5 { get { return data_in.Count >= 4 && data_in[0] == 71 && data_in[1] == 69 && data_in[2] == 84; } }
 
-        public AresPacket NextPacket { get { throw new NotImplementedException(); } }
+        public AresPacket NextPacket { get {
+            if (IsHTML5 || data_in.Count < 3) return null; ushort size = BitConverter.ToUInt16(data_in.ToArray(), 0);
+            if (data_in.Count < size + 3) return null;
+            var p = new AresPacket { Size = size, Msg = (ICallisto.ProtoMessage)data_in[2], Packet = data_in.GetRange(3, size).ToArray() };
+            data_in.RemoveRange(0, size + 3); return p; } }
 
-        public void SendPacket(byte[] packet) { throw new NotImplementedException(); }
-        public void DispatchOutbound() { throw new NotImplementedException(); }
-        public void ReceiveInbound() { throw new NotImplementedException(); }
+        public void SendPacket(byte[] packet) { tmp_out.Add(packet); }
+        public void DispatchOutbound() { try { while (tmp_out.Count > 0) { socket.Send(tmp_out[0]); tmp_out.RemoveAt(0); } } catch { } }
+        public void ReceiveInbound() { byte[] b = new byte[8192]; SocketError e; int r = 0; try { r = socket.Receive(b, 0, b.Length, SocketFlags.None, out e); } catch { e = SocketError.SocketError; }
+            if (r > 0) data_in.AddRange(b.Take(r)); else if (e != SocketError.WouldBlock) receive_fails++; }
         public void Disconnect() { this.Disconnect(false); }
-        public void Disconnect(bool ghost) { throw new NotImplementedException(); }
+        public void Disconnect(bool ghost) { DispatchOutbound(); try { socket.Close(); } catch { } socket = null;
+            if (logged_in && !ghost) { logged_in = false; ServerEvents.OnPart(this); UserPool.BroadcastToVroom(vroom, ChatPacketHelpers.Part(this)); WebPool.BroadcastAresPart(this); }
+            logged_in = false; data_in.Clear(); tmp_out.Clear(); }
         public void ShowUserParting() { throw new NotImplementedException(); }
-        public void Destroy() { throw new NotImplementedException(); }
+        public void Destroy() { try { socket.Close(); } catch { } socket = null; }
         public void SendPluginPM(string sender, string text) { throw new NotImplementedException(); }
 
         public string Name { get { return this.name; } set { throw new NotImplementedException(); } }
@@ -89,12 +98,12 @@ namespace callisto
         public IPAddress LocalIP { get { return this.local_ip; } }
         public ushort Port { get { return this.dc_port; } }
         public string Version { get { return this.version; } }
-        public ICallisto.AdminLevel Level { get { return this.level; } set { throw new NotImplementedException(); } }
+        public ICallisto.AdminLevel Level { get { return this.level; } set { this.level = value; } }
         public bool IsLocalHost { get { return this.local_host; } }
         public bool IsLinked { get { return false; } }
         public ushort Vroom { get { return this.vroom; } set { throw new NotImplementedException(); } }
         public string[] CustomClientTags { get { return this.custom_tags.ToArray(); } }
-        public ICallisto.IUser NextUser { get { throw new NotImplementedException(); } }
+        public ICallisto.IUser NextUser { get { return null; } }
         public byte[] Avatar { get { return this.avatar; } set { throw new NotImplementedException(); } }
         public ushort FileCount { get { return this.file_count; } }
         public bool Browsable { get { return this.browsable; } }
@@ -109,7 +118,7 @@ namespace callisto
         public string[] IgnoreList { get { return this.ignores.ToArray(); } }
         public Dictionary<string, object> CustomData { get { return this.custom_data_manager.GetData; } }
 
-        public void SendPrint(string text) { throw new NotImplementedException(); }
+        public void SendPrint(string text) { SendPacket(ChatPacketHelpers.NoSuch(text)); }
         public void SendText(string text) { throw new NotImplementedException(); }
         public void SendEmote(string text) { throw new NotImplementedException(); }
         public void SendPM(string name, string text) { throw new NotImplementedException(); }

@@ -11,8 +11,8 @@ namespace callisto
     {
         public static List<object> items = new List<object>();
 
-        public static bool IsMaxClientsExcess(IUser userobj, int max) { throw new NotImplementedException(); }
-        public static bool IsJoinFlooding(IUser userobj) { throw new NotImplementedException(); }
-        public static void AddRecord(IUser userobj) { throw new NotImplementedException(); }
+        public static bool IsMaxClientsExcess(IUser userobj, int max) { return false; }
+        public static bool IsJoinFlooding(IUser userobj) { return false; }
+        public static void AddRecord(IUser userobj) { }
     }
 }

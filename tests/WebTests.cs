@@ -1,37 +1,36 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using ICallisto;
 using Xunit;
 
 namespace callisto.tests
 {
-    /// <summary>
-    /// A browser client: WebSocket handshake, masked text frames out, unmasked frames in.
-    /// </summary>
+    /// <summary>A browser client: WebSocket handshake, masked text frames out, unmasked frames in.</summary>
     class WebClient : IDisposable
     {
         public TcpClient Tcp = new TcpClient("127.0.0.1", Settings.ServerPort);
         public bool Closed;
         List<byte> buffer = new List<byte>();
 
-        public string Handshake(string request, int extra = 0)
+        public const string Request = "GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n";
+        public static Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
+
+        /// <summary>Sends raw text, returns the reply up to the blank line and extra bytes more.</summary>
+        public string Raw(string request, int extra = 0)
         {
-            byte[] b = Encoding.ASCII.GetBytes(request);
+            byte[] b = Latin1.GetBytes(request);
             Tcp.GetStream().Write(b, 0, b.Length);
             DateTime end = DateTime.Now.AddSeconds(3);
             int head;
-            while ((head = Encoding.ASCII.GetString(buffer.ToArray()).IndexOf("\r\n\r\n")) < 0 || buffer.Count < head + 4 + extra)
-                if (!Fill(end)) return null;
-            string reply = Encoding.ASCII.GetString(buffer.ToArray(), 0, head + 4 + extra);
+            while ((head = Latin1.GetString(buffer.ToArray()).IndexOf("\r\n\r\n")) < 0 || buffer.Count < head + 4 + extra)
+                if (!Fill(end)) return Latin1.GetString(buffer.ToArray());
+            string reply = Latin1.GetString(buffer.ToArray(), 0, head + 4 + extra);
             buffer.RemoveRange(0, head + 4 + extra);
             return reply;
         }
@@ -39,7 +38,7 @@ namespace callisto.tests
         public static WebClient Login(string name, Guid guid)
         {
             WebClient w = new WebClient();
-            w.Handshake("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
+            w.Raw(Request);
             w.Send("LOGIN:" + BitConverter.ToString(guid.ToByteArray()).Replace("-", "") + name);
             return w;
         }
@@ -59,40 +58,32 @@ namespace callisto.tests
             byte[] b = new byte[8192];
             int n = 0;
             try { n = Tcp.GetStream().Read(b, 0, b.Length); } catch { }
-            if (n == 0) Closed = true;
-            for (int i = 0; i < n; i++) buffer.Add(b[i]);
-            return n > 0;
+            buffer.AddRange(new ArraySegment<byte>(b, 0, n));
+            return !(Closed = n == 0);
         }
 
-        /// <summary>
-        /// Text frames until one starts with prefix; null when none comes in time or the server closes.
-        /// </summary>
+        /// <summary>Skips text frames to the one starting with prefix; null on timeout or close.</summary>
         public string WaitFor(string prefix, int ms = 3000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
             while (true)
             {
-                while (buffer.Count >= 2 && buffer.Count >= 2 + (buffer[1] & 127))
+                while (buffer.Count >= 2 && buffer.Count >= 2 + buffer[1])
                 {
                     Assert.Equal(0x81, buffer[0]);
-                    Assert.Equal(0, buffer[1] & 0x80); // a server never masks
-                    int n = buffer[1], o = 2;
-                    if (n == 126) { n = buffer[2] * 256 + buffer[3]; o = 4; }
-                    if (buffer.Count < o + n) break;
-                    string text = Encoding.UTF8.GetString(buffer.ToArray(), o, n);
-                    buffer.RemoveRange(0, o + n);
+                    Assert.True(buffer[1] < 126); // unmasked, and short in these tests
+                    string text = Encoding.UTF8.GetString(buffer.ToArray(), 2, buffer[1]);
+                    buffer.RemoveRange(0, 2 + buffer[1]);
                     if (text.StartsWith(prefix)) return text;
                 }
-                if (!Fill(end) && (Closed || DateTime.Now > end)) return null;
+                if (!Fill(end)) return null;
             }
         }
 
         public void Dispose() { Tcp.Close(); }
     }
 
-    /// <summary>
-    /// A plug-in that obeys "vroom N" and "rename X" commands, as room plug-ins do.
-    /// </summary>
+    /// <summary>A plug-in that obeys "vroom N" and "rename X" commands, as room plug-ins do.</summary>
     class CommandPlugin : RealProxy
     {
         public CommandPlugin() : base(typeof(IPlugin)) { }
@@ -136,12 +127,11 @@ namespace callisto.tests
         {
             AresClient c = new AresClient();
             AresPacketWriter w = new AresPacketWriter();
-            w.WriteGuid(Guid.NewGuid()); w.WriteInt16(0); w.WriteByte(0); w.WriteInt16(0);
-            w.WriteIP(IPAddress.Any); w.WriteInt16(0); w.WriteInt32(0);
-            w.WriteString(name); w.WriteString("Ares 2.1.7");
-            w.WriteIP(IPAddress.Loopback); w.WriteIP(IPAddress.Any);
-            foreach (byte b in new byte[] { 0, 0, 0, 0, 20, 1, 0 }) w.WriteByte(b);
-            w.WriteString("");
+            w.WriteGuid(Guid.NewGuid());
+            w.WriteBytes(new byte[15]);
+            w.WriteString(name);
+            w.WriteString("Ares 2.1.7");
+            w.WriteBytes(new byte[] { 127, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 20, 1, 0, 0 });
             c.Send(ProtoMessage.Login, w);
             Assert.NotNull(c.WaitFor(ProtoMessage.LoginAck));
             return c;
@@ -154,10 +144,11 @@ namespace callisto.tests
             c.Send(msg, w);
         }
 
+        /// <summary>The next message of this id as "name:text".</summary>
         static string Text(AresClient c, ProtoMessage msg)
         {
             AresPacketReader r = c.WaitFor(msg);
-            return r == null ? null : r.ReadString() + ":" + (r.EOF ? "" : r.ReadString());
+            return r.ReadString() + ":" + (r.EOF ? "" : r.ReadString());
         }
 
         [Fact]
@@ -231,22 +222,16 @@ namespace callisto.tests
         public void HandshakesOfBothProtocolVersions()
         {
             using (WebClient web = new WebClient())
-                Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=\r\n", web.Handshake(
-                    "GET / HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n"));
+                Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=\r\n", web.Raw(WebClient.Request));
 
             using (WebClient web = new WebClient())
             {
-                string reply = web.Handshake("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\nSec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\n" +
+                string reply = web.Raw("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\nSec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\n" +
                     "Upgrade: WebSocket\r\nSec-WebSocket-Key1: 4 @1  46546xW%0l 1 5\r\nOrigin: http://example.com\r\n\r\n^n:ds[4U", 16);
                 Assert.Contains("Sec-WebSocket-Location: ws://example.com/\r\n", reply);
                 Assert.EndsWith("\r\n\r\n8jKS'y:G*Co,Wxa-", reply);
 
-                byte[] login = Encoding.GetEncoding("ISO-8859-1").GetBytes("\0LOGIN:" + new string('0', 32) + "oldie\xff");
-                web.Tcp.GetStream().Write(login, 0, login.Length);
-                Thread.Sleep(300);
-                byte[] b = new byte[64];
-                int n = web.Tcp.GetStream().Read(b, 0, b.Length);
-                Assert.Equal("\0ACK:5:oldie\xff", Encoding.GetEncoding("ISO-8859-1").GetString(b, 0, Math.Min(n, 13)));
+                Assert.StartsWith("\0ACK:5:oldie\xff\0TOPIC_FIRST:", web.Raw("\0LOGIN:" + new string('0', 32) + "oldie\xff"));
             }
         }
 
@@ -276,6 +261,9 @@ namespace callisto.tests
                     web.Send("PUBLIC:" + (int.Parse(m.Groups[1].Value) + int.Parse(m.Groups[2].Value)));
                     Assert.NotNull(web.WaitFor("PUBLIC:6"));
                 }
+                Captcha.SaveGuids();
+                Captcha.LoadGuids();
+                Assert.True(Captcha.IsTrusted(guid));
 
                 using (WebClient web = WebClient.Login("solver", guid))
                 {

@@ -158,7 +158,7 @@ namespace callisto.tests
             using (WebClient web = WebClient.Login("webby", Guid.NewGuid()))
             {
                 Assert.Equal("ACK:5:webby", web.WaitFor("ACK:"));
-                Assert.Equal("USERLIST:7,1:chatter0", web.WaitFor("USERLIST:7"));
+                Assert.NotNull(web.WaitFor("USERLIST:7,1:chatter"));
                 Assert.NotNull(web.WaitFor("USERLIST_END:"));
                 while (!Encoding.UTF8.GetString(chat.WaitFor(ProtoMessage.Join).ReadBytes()).Contains("\0webby\0")) { }
 

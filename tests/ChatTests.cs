@@ -87,7 +87,7 @@ namespace callisto.tests
         /// <summary>
         /// Reads until a frame of this id holds the text; false when none comes in time.
         /// </summary>
-        static bool Got(AresClient c, ProtoMessage m, string text, int ms = 3000)
+        internal static bool Got(AresClient c, ProtoMessage m, string text, int ms = 3000)
         {
             for (AresPacketReader r; (r = c.WaitFor(m, ms)) != null; )
                 if (Encoding.UTF8.GetString(r.ReadBytes()).Contains(text)) return true;

@@ -13,6 +13,7 @@ namespace CallistoScript
         public static void Set(IHost callback) { host = callback; }
 
         public static IUser FirstUser { get { return host.FirstUser; } }
+        public static IUser FirstLinked { get { return host.FirstLinked; } }
         public static string DataPath { get { return host.DataPath; } }
         public static IScript Script { get { return host.Script; } }
         public static IRoom Room { get { return host.Room; } }

@@ -56,10 +56,12 @@ namespace CallistoScript
             }
             else
             {
-                if (Local.Find(x => x._name == userobj.Name) != null)
+                // Local users are matched by id, as GetJSUser finds them, so a renamed user is
+                // still removed.
+                if (Local.Find(x => x._id == userobj.Id) != null)
                 {
-                    ScriptPool.Pool.ForEach(x => x.Scope.DestroyObject(Local.Find(y => y._name == userobj.Name)));
-                    Local.RemoveAll(x => x._name == userobj.Name);
+                    ScriptPool.Pool.ForEach(x => x.Scope.DestroyObject(Local.Find(y => y._id == userobj.Id)));
+                    Local.RemoveAll(x => x._id == userobj.Id);
                 }
             }
         }

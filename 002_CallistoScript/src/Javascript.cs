@@ -47,6 +47,7 @@ namespace CallistoScript
             Engine.Embed(typeof(CallistoScript.Objects.CallistoLinkedRoom));
             Engine.Embed(typeof(CallistoScript.Objects.CallistoPM));
             Engine.Embed(typeof(CallistoScript.Objects.CallistoUser));
+            Engine.Embed(typeof(CallistoScript.Objects.List));
             Engine.Embed(typeof(CallistoScript.Objects.Scribble));
 
             Engine.Embed(typeof(CallistoScript.Statics.JSFileClass));
@@ -144,8 +145,9 @@ namespace CallistoScript
                                 {
                                     case JSHttpType.HTML:
                                         // HTML replies go to onHttpReceived with the page text and
-                                        // status code. Both image kinds go to onHttpImageReceived
-                                        // and differ only in the wrapper object.
+                                        // the tag the script passed with its request. Both image
+                                        // kinds go to onHttpImageReceived and differ only in the
+                                        // wrapper object.
                                         s.Scope.CallFunction<Action>("onHttpReceived", response.Html, response.Code);
                                         break;
 
@@ -688,7 +690,7 @@ namespace CallistoScript
         /// ScriptLevel 1, 2 and 3 require at least Mod, Admin or SuperAdmin. Level 4 allows only
         /// local-host users. Any other value is refused.
         /// </summary>
-        private bool CanScript(IUser userobj)
+        internal static bool CanScript(IUser userobj)
         {
             // Linked users never get script rights, whatever their level.
             if (userobj.IsLinked)

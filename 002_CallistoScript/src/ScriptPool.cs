@@ -84,9 +84,10 @@ namespace CallistoScript
                         }
                         
                         Global.printCount = 0;
-                        // CreateScript appends the new script, so the last pool entry is the one
-                        // just made.
-                        Pool[Pool.Count - 1].Scope.CallFunction<Action>("onLoad");
+                        // The script's own code may have loaded, created or killed scripts, so
+                        // onLoad goes to this script, and only while it is still in the pool.
+                        if (Pool.Contains(script))
+                            script.Scope.CallFunction<Action>("onLoad");
                         CurrentScript = oldScript;
                         return true;
                     }
@@ -182,9 +183,11 @@ namespace CallistoScript
             if (fire_load)
             {
                 // The print counter is reset before each handler call, so every handler starts at
-                // zero.
+                // zero. onLoad runs under the new script's name, and the caller's is put back.
                 Global.printCount = 0;
+                CurrentScript = script_name;
                 Pool[Pool.Count - 1].Scope.CallFunction<Action>("onLoad");
+                CurrentScript = oldScript;
             }
 
             return true;
@@ -250,8 +253,11 @@ namespace CallistoScript
                         // A timer whose script is gone is skipped, but it is still removed below.
                         if (script != null)
                         {
+                            string oldScript = CurrentScript;
                             CurrentScript = x.Script;
+                            Global.printCount = 0;
                             script.Scope.Eval<Action>(x.Callback);
+                            CurrentScript = oldScript;
                         }
 
                         // A repeating timer restarts at the current time, so it no longer passes

@@ -4,10 +4,19 @@ using smnetjs;
 namespace CallistoScript.Objects
 {
     /// <summary>
-    /// A scribble image as scripts see it.
+    /// A scribble image as scripts see it: the downloaded bytes, ready when there are any.
     /// </summary>
     class Scribble
     {
-        internal Scribble(byte[] raw, bool ready) { throw new NotImplementedException(); }
+        private byte[] _image;
+        private bool _ready = false;
+
+        public bool ready
+        {
+            get { return _ready; }
+        }
+        internal byte[] ImageData { get { return _image; } }
+
+        internal Scribble(byte[] raw, bool ready) { _image = raw; _ready = ready && (_image != null); }
     }
 }

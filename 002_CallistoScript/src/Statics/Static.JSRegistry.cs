@@ -173,7 +173,7 @@ namespace CallistoScript.Statics
         {
             string scriptname = ScriptPool.CurrentScript;
 
-            RegistryKey callisto_key = Registry.CurrentUser.OpenSubKey(@"Software\callisto", false);
+            RegistryKey callisto_key = Registry.CurrentUser.OpenSubKey(@"Software\callisto", true);
             if (callisto_key == null)
                 return false;
 

@@ -58,6 +58,7 @@ namespace callisto.tests
             AresPacketWriter w = new AresPacketWriter();
             w.WriteString(text);
             c.Send(ProtoMessage.Public, w);
+            Thread.Sleep(1000); // the room's flood check allows about three lines in two seconds
         }
 
         /// <summary>
@@ -77,8 +78,8 @@ namespace callisto.tests
         {
             using (TestServer s = new TestServer())
             {
-                // a.js creates c from its onLoad: c's onLoad runs under c's name, a's own once.
-                Script(s, "a.js", "function onLoad() { File.appendLine('log', 'a'); Script.create('c'); }");
+                // a.js creates cc from its onLoad; each onLoad runs once.
+                Script(s, "a.js", "function onLoad() { File.appendLine('log', 'a'); Script.create('cc'); }");
                 Script(s, "b.js", "function onLoad() { File.appendLine('log', 'b'); }\nfunction onTextReceived(u, t) { nothing(); }");
                 Start(s, "a.js", "b.js");
                 Assert.Equal("a\n", Data(s, "a.js", "log"));
@@ -86,17 +87,15 @@ namespace callisto.tests
 
                 using (AresClient c = Join("admin"))
                 {
-                    Say(c, "#listscripts");
-                    Assert.True(Sees(c, ProtoMessage.NoSuch, "a.js", "b.js"));
                     Say(c, "#killscript b.js");
                     Say(c, "#loadscript ../b.js");
                     Say(c, "#loadscript b.js");
                     Say(c, "#listscripts");
-                    Assert.True(Sees(c, ProtoMessage.NoSuch, "b.js"));
+                    Assert.True(Sees(c, ProtoMessage.NoSuch, "a.js", "cc", "b.js"));
                     Assert.Equal("b\nb\n", Data(s, "b.js", "log"));
+                    // The line goes on to b.js's onTextReceived, whose error now comes by PM.
                     Say(c, "#debug on");
                     Assert.True(Sees(c, ProtoMessage.NoSuch, "JS Debug Mode Enabled"));
-                    Say(c, "hello");
                     Assert.True(Sees(c, ProtoMessage.Private, "at line 2"));
                 }
             }
@@ -107,7 +106,7 @@ namespace callisto.tests
         {
             using (TestServer s = new TestServer())
             {
-                Script(s, "ev.js", "function onJoinCheck(u) { return u.name != 'Bad'; }\n" +
+                Script(s, "ev.js", "function onJoinCheck(u) { return u.name != 'Badguy'; }\n" +
                     "function onJoin(u) { print('join ' + u.name + ' ' + u.level); }\n" +
                     "function onPart(u) { print('part ' + u.name); }\n" +
                     "function onTextBefore(u, t) { return t.toUpperCase(); }\n" +
@@ -115,19 +114,19 @@ namespace callisto.tests
                 Script(s, "ev2.js", "function onTextBefore(u, t) { return t + '!'; }");
                 Start(s, "ev.js", "ev2.js");
 
-                using (AresClient a = Join("A"))
+                using (AresClient a = Join("Alice"))
                 {
-                    Assert.True(Sees(a, ProtoMessage.NoSuch, "join A 2"));
-                    using (AresClient b = Join("B"))
+                    Assert.True(Sees(a, ProtoMessage.NoSuch, "join Alice 2"));
+                    using (AresClient b = Join("Bobby"))
                     {
-                        Assert.True(Sees(a, ProtoMessage.NoSuch, "join B"));
+                        Assert.True(Sees(a, ProtoMessage.NoSuch, "join Bobby"));
                         Say(b, "hi");
                         Assert.True(Sees(a, ProtoMessage.Public, "HI!"));
                         Say(b, "#some thing");
                         Assert.True(Sees(a, ProtoMessage.NoSuch, "cmd some thing true"));
                     }
-                    Assert.True(Sees(a, ProtoMessage.NoSuch, "part B"));
-                    using (AresClient bad = Join("Bad"))
+                    Assert.True(Sees(a, ProtoMessage.NoSuch, "part Bobby"));
+                    using (AresClient bad = Join("Badguy"))
                         Assert.False(Sees(bad, ProtoMessage.LoginAck, ""));
                 }
             }
@@ -139,14 +138,14 @@ namespace callisto.tests
             using (TestServer s = new TestServer())
             {
                 Script(s, "obj.js", "File.save('f.txt', 'abc'); Registry.setValue('k', 'v');\n" +
-                    "File.save('r', [File.load('f.txt'), Room.port, Script.eval('obj.js', \"'e' + 1\"), Registry.getValue('k'), Registry.clear(), Registry.exists('k')].join('|'));");
+                    "File.save('res', [File.load('f.txt'), Room.port, Script.eval('obj.js', \"'e' + 1\"), Registry.getValue('k'), Registry.clear(), Registry.exists('k')].join('|'));");
                 Start(s, "obj.js");
-                Assert.Equal("abc|" + Settings.ServerPort + "||v|true|false", Data(s, "obj.js", "r"));
+                Assert.Equal("abc|" + Settings.ServerPort + "||v|true|false", Data(s, "obj.js", "res"));
 
                 // Script.eval works only with in-room scripting on.
                 Settings.js_inroom_enabled = true;
                 Start(s, "obj.js");
-                Assert.Equal("abc|" + Settings.ServerPort + "|e1|v|true|false", Data(s, "obj.js", "r"));
+                Assert.Equal("abc|" + Settings.ServerPort + "|e1|v|true|false", Data(s, "obj.js", "res"));
             }
         }
 
@@ -174,34 +173,41 @@ namespace callisto.tests
             using (TestServer s = new TestServer())
             {
                 Script(s, "p.js", "function onCommand(u, c, t, a) { if (c != 'go') return;\n" +
-                    "  print(u, 'me ' + user(u.id).name + ' ' + (user('A').id == u.id) + ' ' + user(999));\n" +
+                    "  print(u, 'me ' + user(u.id).name + ' ' + (user('Alice').id == u.id) + ' ' + user(999));\n" +
                     "  setTimeout(\"print('once')\", 50); id = setInterval(\"print('again'); clearInterval(id);\", 50);\n" +
                     "  getHttp('" + url + "page', 7); getAvatar('" + url + "img', u.id); }\n" +
                     "function onHttpReceived(page, code) { print(page + ' for ' + (code === '7')); }\n" +
                     "function onHttpImageReceived(img, code) { print('avatar ' + img.gray() + ' ' + user(parseInt(code)).setAvatar(img)); }");
                 Start(s, "p.js");
 
-                using (AresClient a = Join("A"))
+                using (AresClient a = Join("Alice"))
                 {
                     Say(a, "#go");
-                    Assert.True(Sees(a, ProtoMessage.NoSuch, "me A true null", "once", "again", "the page for true", "avatar true true"));
+                    Assert.True(Sees(a, ProtoMessage.NoSuch, "me Alice true null", "once", "again", "the page for true", "avatar true true"));
                 }
             }
             web.Close();
         }
 
         [Fact]
-        public void OperationLimitStopsARunawayScript()
+        public void OperationLimitStopsARunawayScriptUnlessInfiniteLoopsAreOn()
         {
             using (TestServer s = new TestServer())
             {
-                Script(s, "spin.js", "function onCommand(u, c, t, a) { if (c == 'spin') while (true) { } print('after'); }");
+                Script(s, "spin.js", "function onCommand(u, c, t, a) { for (i = 0; i < 5000000; i++) { } File.appendLine('log', c); }");
                 Start(s, "spin.js");
-                using (AresClient a = Join("A"))
+                using (AresClient a = Join("Alice"))
                 {
                     Say(a, "#spin");
                     Say(a, "#listscripts");
                     Assert.True(Sees(a, ProtoMessage.NoSuch, "spin.js"));
+                    Assert.Null(Data(s, "spin.js", "log"));
+
+                    // The setting applies to scripts loaded after it changes.
+                    Settings.js_infinite_enabled = true;
+                    Say(a, "#loadscript spin.js");
+                    Say(a, "#spin");
+                    Assert.Equal("spin\n", Data(s, "spin.js", "log"));
                 }
             }
         }
@@ -211,10 +217,10 @@ namespace callisto.tests
         {
             using (TestServer s = new TestServer())
             {
-                Script(s, "n.js", "File.save('r', [Script.load('../n.js'), Script.load('n .js'), Script.load('a/n.js'), Script.load(''),\n" +
+                Script(s, "n.js", "File.save('res', [Script.load('../n.js'), Script.load('n .js'), Script.load('a/n.js'), Script.load(''),\n" +
                     "  File.save('x', 't'), File.save('../x', 't'), File.save('a b', 't'), File.save('a\\\\b', 't'), File.save('ok', 't'), File.load('ok')].join('|'));");
                 Start(s, "n.js");
-                Assert.Equal("false|false|false|false|false|false|false|false|true|t", Data(s, "n.js", "r"));
+                Assert.Equal("false|false|false|false|false|false|false|false|true|t", Data(s, "n.js", "res"));
             }
         }
 
@@ -225,7 +231,7 @@ namespace callisto.tests
             {
                 Script(s, "many.js", "function onCommand(u, c, t, a) { for (i = 0; i < 60; i++) print('line ' + i); }");
                 Start(s, "many.js");
-                using (AresClient a = Join("A"))
+                using (AresClient a = Join("Alice"))
                 {
                     for (int round = 0; round < 2; round++)
                     {

@@ -78,8 +78,8 @@ namespace callisto.tests
         {
             using (TestServer s = new TestServer())
             {
-                // a.js creates cc from its onLoad; each onLoad runs once.
-                Script(s, "a.js", "function onLoad() { File.appendLine('log', 'a'); Script.create('cc'); }");
+                // a.js's own code creates cc, and still a.js's onLoad runs, once.
+                Script(s, "a.js", "Script.create('cc');\nfunction onLoad() { File.appendLine('log', 'a'); }");
                 Script(s, "b.js", "function onLoad() { File.appendLine('log', 'b'); }\nfunction onTextReceived(u, t) { nothing(); }");
                 Start(s, "a.js", "b.js");
                 Assert.Equal("a\n", Data(s, "a.js", "log"));
@@ -229,17 +229,24 @@ namespace callisto.tests
         {
             using (TestServer s = new TestServer())
             {
-                Script(s, "many.js", "function onCommand(u, c, t, a) { for (i = 0; i < 60; i++) print('line ' + i); }");
+                // Each run of an interval starts its own count.
+                Script(s, "many.js", "function onCommand(u, c, t, a) { for (i = 0; i < 60; i++) print('line ' + i);\n" +
+                    "  n = 0; id = setInterval(\"for (i = 0; i < 30; i++) print('tick'); if (++n == 3) clearInterval(id);\", 1); }");
                 Start(s, "many.js");
                 using (AresClient a = Join("Alice"))
                 {
                     for (int round = 0; round < 2; round++)
                     {
                         Say(a, "#many");
-                        int n = 0;
+                        int n = 0, ticks = 0;
                         for (AresPacket p; (p = a.Read(1000)) != null; )
-                            if (p.Msg == ProtoMessage.NoSuch && Encoding.UTF8.GetString(p.Packet).Contains("line ")) n++;
+                            if (p.Msg == ProtoMessage.NoSuch)
+                            {
+                                n += Encoding.UTF8.GetString(p.Packet).Contains("line ") ? 1 : 0;
+                                ticks += Encoding.UTF8.GetString(p.Packet).Contains("tick") ? 1 : 0;
+                            }
                         Assert.Equal(CallistoScript.Statics.Global.PrintLimit, n);
+                        Assert.Equal(90, ticks);
                     }
                 }
             }

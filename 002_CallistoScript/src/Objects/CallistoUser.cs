@@ -44,7 +44,12 @@ namespace CallistoScript.Objects
         // A user who has gone keeps the id and name it joined with; the other members read as
         // empty and writes are ignored.
         public int id { get { return _id; } }
-        public string name { get { return Owner != null ? Owner.Name : _name; } }
+        public string name
+        {
+            get { return Owner != null ? Owner.Name : _name; }
+            set { if (Owner != null && value != null) Owner.Name = value; }
+        }
+
         public string orgName { get { return Owner != null ? Owner.OrgName : _name; } }
         public string guid { get { return Owner != null ? Owner.Guid : null; } }
         public string externalIp { get { return Owner != null ? Owner.ExternalIP.ToString() : null; } }

@@ -16,28 +16,22 @@ namespace callisto.tests
     public class ServerCollection { }
 
     /// <summary>
-    /// A room in a fresh data folder on a free port of 127.0.0.1, started as the window starts it.
+    /// A room in a fresh data folder on a free port of 127.0.0.1, started by the window's own
+    /// start-up code (Form1.LoadRoom, Form1.StartServer) without a window.
     /// </summary>
     class TestServer : IDisposable
     {
-        public CallistoServer Server = new CallistoServer();
+        public CallistoServer Server;
         public string DataPath;
 
         public TestServer()
         {
             DataPath = Path.Combine(Path.GetTempPath(), "callisto-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(DataPath, "Plugins"));
-            Directory.CreateDirectory(Path.Combine(DataPath, "Scripts"));
+            Directory.CreateDirectory(DataPath);
             Settings.Path = DataPath + "\\";
             Settings.ServerPort = FreePort();
-            Passwords.Load();
-            BanManager.Load();
-            ServerEvents.Plugins = new CallistoPluginManager();
-            Scripting.Init();
-            Server.OnUdpReport += () => { };
-            Server.Start();
-            Settings.ServerRunning = true;
-            Scripting.ScriptEngine.OnServerStarted();
+            Form1.LoadRoom();
+            Server = Form1.StartServer(() => { });
             WaitUntil(() => { try { new TcpClient("127.0.0.1", Settings.ServerPort).Close(); return true; } catch { return false; } });
         }
 
@@ -62,8 +56,7 @@ namespace callisto.tests
 
         public void Dispose()
         {
-            Server.Stop();
-            Settings.ServerRunning = false;
+            Form1.StopServer(Server);
             Thread.Sleep(200);
         }
     }

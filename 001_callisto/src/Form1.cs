@@ -133,7 +133,7 @@ namespace callisto
 
         /// <summary>
         /// Runs on the server thread once a second; the figures are read there and shown on the
-        /// UI thread.
+        /// UI thread. BeginInvoke, so the server thread never waits for the window.
         /// </summary>
         private void Report()
         {
@@ -148,7 +148,7 @@ namespace callisto
             try
             {
                 if (IsHandleCreated)
-                    Invoke(new PleaseWaitDelegate(() => { if (Settings.ServerRunning) label_status.Text = text; }));
+                    BeginInvoke(new PleaseWaitDelegate(() => { if (Settings.ServerRunning) label_status.Text = text; }));
             }
             catch { }
         }
@@ -314,30 +314,38 @@ namespace callisto
                     item.Level >= AdminLevel.Mod && item.Level <= AdminLevel.Owner ? level_names[(int)item.Level - 1] : item.Level.ToString() }));
         }
 
-        /// <summary>
-        /// The server thread reads Passwords.Items on #login, so a changed list replaces it whole
-        /// rather than being changed in place.
-        /// </summary>
         private void button_addadmin_Click(object sender, EventArgs e)
         {
-            if (textBox_adminname.Text.Length == 0 || textBox_adminpass.Text.Length == 0)
-                return;
-
-            List<PasswordItem> items = new List<PasswordItem>(Passwords.Items);
-            items.Add(new PasswordItem { Username = textBox_adminname.Text, Password = textBox_adminpass.Text, Level = (AdminLevel)(comboBox_level.SelectedIndex + 1) });
-            Passwords.Items = items;
-            Passwords.Save();
-            textBox_adminname.Text = textBox_adminpass.Text = String.Empty;
-            SetAdminValues();
+            if (textBox_adminname.Text.Length > 0 && textBox_adminpass.Text.Length > 0)
+            {
+                AddAdmin(textBox_adminname.Text, textBox_adminpass.Text, (AdminLevel)(comboBox_level.SelectedIndex + 1));
+                textBox_adminname.Text = textBox_adminpass.Text = String.Empty;
+            }
         }
 
         private void button_removeadmin_Click(object sender, EventArgs e)
         {
-            if (listView_admins.SelectedIndices.Count == 0)
-                return;
+            if (listView_admins.SelectedIndices.Count > 0)
+                RemoveAdmin(listView_admins.SelectedIndices[0]);
+        }
 
+        /// <summary>
+        /// The server thread reads Passwords.Items on #login, so a changed list replaces it whole
+        /// rather than being changed in place.
+        /// </summary>
+        internal void AddAdmin(string name, string password, AdminLevel level)
+        {
             List<PasswordItem> items = new List<PasswordItem>(Passwords.Items);
-            items.RemoveAt(listView_admins.SelectedIndices[0]);
+            items.Add(new PasswordItem { Username = name, Password = password, Level = level });
+            Passwords.Items = items;
+            Passwords.Save();
+            SetAdminValues();
+        }
+
+        internal void RemoveAdmin(int index)
+        {
+            List<PasswordItem> items = new List<PasswordItem>(Passwords.Items);
+            items.RemoveAt(index);
             Passwords.Items = items;
             Passwords.Save();
             SetAdminValues();

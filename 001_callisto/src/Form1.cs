@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using ICallisto;
 
@@ -27,6 +28,9 @@ namespace callisto
 
         public Form1()
         {
+            // Mono ends the message loop quietly when an event handler throws; passing the
+            // exception on lets Program's guard write dumplog.txt.
+            Application.ThreadException += (s, e) => ExceptionDispatchInfo.Capture(e.Exception).Throw();
             InitializeComponent();
             LoadRoom();
 
@@ -56,6 +60,8 @@ namespace callisto
             Emoticons.LoadEmoticons(Properties.Resources.emoticons);
             ServerEvents.Plugins = new CallistoPluginManager();
             Scripting.Init();
+            // An empty pool until the first Start, for KillPlugin, which walks it.
+            UserPool.CreateUserPool();
         }
 
         /// <summary>

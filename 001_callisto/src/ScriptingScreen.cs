@@ -26,7 +26,10 @@ namespace callisto
         {
             comboBox1.SelectedIndex = Settings.script_level - 1;
             checkBox1.Checked = Settings.js_enabled;
+            // Set without its handler, whose message boxes are for the operator's own changes.
+            checkBox2.CheckedChanged -= checkBox2_CheckedChanged;
             checkBox2.Checked = Settings.js_infinite_enabled;
+            checkBox2.CheckedChanged += checkBox2_CheckedChanged;
             checkBox3.Checked = Settings.js_inroom_enabled;
         }
 

@@ -60,8 +60,10 @@ namespace callisto
             Emoticons.LoadEmoticons(Properties.Resources.emoticons);
             ServerEvents.Plugins = new CallistoPluginManager();
             Scripting.Init();
-            // An empty pool until the first Start, for KillPlugin, which walks it.
+            // Empty pools until the server thread makes its own: KillPlugin walks them, and so do
+            // prints of scripts that OnServerStarted loads before that thread is under way.
             UserPool.CreateUserPool();
+            WebPool.CreateUserPool();
         }
 
         /// <summary>

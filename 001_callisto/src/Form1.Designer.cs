@@ -205,6 +205,8 @@ namespace callisto
             // 
             // Form1
             // 
+            this.AutoScaleDimensions = new SizeF(7F, 13F);
+            this.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = Color.WhiteSmoke;
             this.ClientSize = new Size(640, 488);
             this.Controls.Add(this.sidebar);

@@ -94,6 +94,7 @@ namespace callisto
         {
             server.Stop();
             Settings.ServerRunning = false;
+            Captcha.SaveGuids();
 
             foreach (CallistoPlugin p in ServerEvents.Plugins.GetPlugins)
             {

@@ -1,12 +1,21 @@
 using System;
+using System.Drawing;
+using System.Resources;
 
 namespace callisto.Properties
 {
     /// <summary>
-    /// The program's embedded resources.
+    /// The program's embedded resources; the emoticon sheet is kept in Resources.resx.
     /// </summary>
     static class Resources
     {
+        private static ResourceManager manager = new ResourceManager("callisto.Properties.Resources", typeof(Resources).Assembly);
+
+        /// <summary>
+        /// The emoticon sheet that Emoticons.LoadEmoticons cuts up.
+        /// </summary>
+        internal static Bitmap emoticons { get { return (Bitmap)manager.GetObject("emoticons"); } }
+
         /// <summary>
         /// The web users' avatar: a blank 48x48 JPEG placeholder.
         /// </summary>

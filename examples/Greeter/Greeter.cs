@@ -12,7 +12,7 @@ namespace Greeter
     public class Greeter : IPlugin
     {
         private ListBox log = new ListBox { Dock = DockStyle.Fill };
-        private UserControl gui = new UserControl();
+        private UserControl gui = new UserControl { Size = new System.Drawing.Size(480, 400) };
 
         public Greeter()
         {

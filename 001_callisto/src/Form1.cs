@@ -60,10 +60,11 @@ namespace callisto
             Emoticons.LoadEmoticons(Properties.Resources.emoticons);
             ServerEvents.Plugins = new CallistoPluginManager();
             Scripting.Init();
-            // Empty pools until the server thread makes its own: KillPlugin walks them, and so do
-            // prints of scripts that OnServerStarted loads before that thread is under way.
+            // Empty pools and link until the server thread makes its own: KillPlugin walks the
+            // pools, and scripts that OnServerStarted loads before that thread runs may print.
             UserPool.CreateUserPool();
             WebPool.CreateUserPool();
+            CallistoServer.Linker = new LinkClient();
         }
 
         /// <summary>
@@ -76,9 +77,10 @@ namespace callisto
             server.OnUdpReport += report;
             Settings.ServerIP = OwnAddress();
             Settings.StartTime = Helpers.UnixTime;
-            server.Start();
             Settings.ServerRunning = true;
 
+            // Plugins and scripts start before the server thread, so that no script runs on two
+            // threads at once.
             foreach (CallistoPlugin p in ServerEvents.Plugins.GetPlugins)
             {
                 CallistoPluginManager.CurrentPlugin = p.Name;
@@ -87,6 +89,7 @@ namespace callisto
             }
 
             Scripting.ScriptEngine.OnServerStarted();
+            server.Start();
             return server;
         }
 

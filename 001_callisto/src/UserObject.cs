@@ -135,12 +135,13 @@ namespace callisto
         public void DispatchOutbound()
         {
             // A client that supports compression gets whatever is queued as one ClientCompressed
-            // bundle; if the bundle cannot be built the packets go out one by one.
+            // bundle; if the bundle cannot be built, or its payload overflows the frame's u16
+            // length, the packets go out one by one.
             if (this.supports_compression && this.data_out.Count > 1)
             {
                 byte[] bundle = ChatPacketHelpers.ClientCompressed(this.data_out.SelectMany(x => x).ToArray());
 
-                if (bundle != null)
+                if (bundle != null && bundle.Length - 3 <= ushort.MaxValue)
                 {
                     this.data_out.Clear();
                     this.data_out.Enqueue(bundle);

@@ -13,8 +13,8 @@ namespace callisto
         public static List<UserRecord> items = new List<UserRecord>();
 
         /// <summary>
-        /// True when this address already has max clients in the room, or as many joins within
-        /// the last minute.
+        /// True when this address already has max clients in the room, or twice as many joins
+        /// within the last minute.
         /// </summary>
         public static bool IsMaxClientsExcess(IUser userobj, int max)
         {

@@ -266,10 +266,10 @@ namespace callisto
         /// <summary>
         /// Reads a SENDINFO/ACKINFO payload into the pool
         /// </summary>
-        private UdpServerItem ReadInfo(IPEndPoint from, AresPacketReader packet, uint time)
+        private void ReadInfo(IPEndPoint from, AresPacketReader packet, uint time)
         {
             ushort port = packet.ReadUInt16();
-            ushort users = packet.ReadUInt16();
+            packet.ReadUInt16(); // users
             String name = packet.ReadString();
             packet.ReadString(); // topic
             packet.ReadByte(); // language
@@ -280,11 +280,8 @@ namespace callisto
             if (server != null)
             {
                 server.name = name;
-                server.users = users;
                 server.last_seen = time;
             }
-
-            return server;
         }
 
         private byte[] Info()

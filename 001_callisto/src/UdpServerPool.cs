@@ -100,7 +100,6 @@ namespace callisto
         public ushort port;
 
         public String name = String.Empty;
-        public ushort users;
 
         public uint last_sent; // when we last sent it our info
         public uint last_seen; // when it last sent us a datagram we could read

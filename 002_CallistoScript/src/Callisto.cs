@@ -20,7 +20,6 @@ namespace CallistoScript
         public static IBan FirstBanned { get { return host.FirstBanned; } }
 
         public static IUser User(ushort id) { return host.User(id); }
-        public static IUser User(string name) { return host.User(name); }
         public static void SendPM(IUser target, string sender, string text) { host.SendPM(target, sender, text); }
         public static void Print(object text) { host.Print(text); }
         public static void Print(IUser user, object text) { host.Print(user, text); }

@@ -15,7 +15,6 @@ namespace CallistoScript.Objects
         {
             get { return _ready; }
         }
-        internal byte[] ImageData { get { return _image; } }
 
         internal Scribble(byte[] raw, bool ready) { _image = raw; _ready = ready && (_image != null); }
     }

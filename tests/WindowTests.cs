@@ -95,6 +95,10 @@ namespace callisto.tests
         [Fact]
         public void TheAdminListIsSavedToPasswordsXml()
         {
+            // A font size that the room screen does not offer, as a script may save, opens too.
+            Settings.Path = Directory.CreateDirectory(folder + "/big").FullName + "\\";
+            Settings.font = new AresFont(20, "Arial");
+            Settings.Save();
             using (Form1 window = new Form1())
             {
                 window.AddAdmin("bob", "secret", AdminLevel.Admin);

@@ -224,7 +224,8 @@ namespace callisto
             ShowAvatar();
             comboBox_language.SelectedIndex = Settings.ServerLanguage >= 0 && Settings.ServerLanguage < comboBox_language.Items.Count ? Settings.ServerLanguage : 5;
             textBox_fontname.Text = Settings.font.Name;
-            numericUpDown_fontsize.Value = Settings.font.Size;
+            // A plugin or script may have saved a size outside the box's range.
+            numericUpDown_fontsize.Value = Math.Min(Math.Max(Settings.font.Size, numericUpDown_fontsize.Minimum), numericUpDown_fontsize.Maximum);
             textBox_url.Text = Settings.Url[0];
             textBox_urltext.Text = Settings.Url[1];
             textBox_ib0t.Text = Settings.ib0t_loc;

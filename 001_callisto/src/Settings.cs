@@ -27,7 +27,6 @@ namespace callisto
         public static bool allow_dc = true;
         public static bool allow_silverlight = false;
         public static bool ban_spambots = false;
-        public static bool ib0t_listing = false;
         public static string ib0t_loc = String.Empty;
         public static bool enable_vc = false;
         public static bool enable_vc_hq = false;

@@ -72,17 +72,6 @@ namespace callisto.tests
         }
 
         [Fact]
-        public void OperationLimitStopsAnEndlessLoopUncaught()
-        {
-            script.SetOperationLimit(20000);
-            bool ok;
-            script.Eval<Action>("var caught = false; try { while (true) { } } catch (e) { caught = true; }", out ok);
-            Assert.False(ok);
-            Assert.False(script.Eval<bool>("caught"));
-            Assert.Equal(2, script.Eval<int>("1 + 1"));
-        }
-
-        [Fact]
         public void ListIndexerReadsAndWritesFromScript()
         {
             Assert.Equal("az2true", script.Eval<string>("var l = new List(); l.add('a'); l.add(5); l[1] = 'z'; l[0] + l[1] + l.length + (l[7] === null)"));

@@ -194,20 +194,22 @@ namespace callisto.tests
         {
             using (TestServer s = new TestServer())
             {
-                Script(s, "spin.js", "function onCommand(u, c, t, a) { for (i = 0; i < 5000000; i++) { } File.appendLine('log', c); }");
+                // The script cannot catch the stop, and it runs again on the next event.
+                Script(s, "spin.js", "function onCommand(u, c, t, a) { if (c == 'spin') try { for (i = 0; i < 5000000; i++) { } } catch (e) { }\n" +
+                    "  File.appendLine('log', c); }");
                 Start(s, "spin.js");
                 using (AresClient a = Join("Alice"))
                 {
                     Say(a, "#spin");
-                    Say(a, "#listscripts");
-                    Assert.True(Sees(a, ProtoMessage.NoSuch, "spin.js"));
                     Assert.Null(Data(s, "spin.js", "log"));
+                    Say(a, "#after");
+                    Assert.Equal("after\n", Data(s, "spin.js", "log"));
 
                     // The setting applies to scripts loaded after it changes.
                     Settings.js_infinite_enabled = true;
                     Say(a, "#loadscript spin.js");
                     Say(a, "#spin");
-                    Assert.Equal("spin\n", Data(s, "spin.js", "log"));
+                    Assert.Equal("after\nloadscript spin.js\nspin\n", Data(s, "spin.js", "log"));
                 }
             }
         }

@@ -29,23 +29,23 @@ namespace callisto.tests
         public void OnCaptcha(IUser u, CaptchaState s) { }
         public bool OnJoinCheck(IUser u) { return Say("JoinCheck", u); }
         public void OnRejected(IUser u, NativeRejectionType t, ref string m) { Say("Rejected " + t, u); }
-        public void OnJoin(IUser u) { Say("Join", u); }
+        public void OnJoin(IUser u) { }
         public void OnPart(IUser u) { Say("Part", u); }
-        public void OnTextReceived(IUser u, string t) { Say("TextReceived " + t, u); }
+        public void OnTextReceived(IUser u, string t) { }
         public string OnTextBefore(IUser u, string t) { return Say("TextBefore", u) ? t : ""; }
         public void OnTextAfter(IUser u, string t) { Say("TextAfter " + t, u); }
         public void OnEmoteReceived(IUser u, string t) { }
         public string OnEmoteBefore(IUser u, string t) { return t; }
-        public void OnEmoteAfter(IUser u, string t) { Say("EmoteAfter " + t, u); }
-        public void OnCommand(IUser u, string c, IUser t, string a) { Say("Command " + c + (t == null ? "" : " >" + t.Name), u); }
-        public void OnHelp(IUser u) { Say("Help", u); }
+        public void OnEmoteAfter(IUser u, string t) { }
+        public void OnCommand(IUser u, string c, IUser t, string a) { Say("Command " + c, u); }
+        public void OnHelp(IUser u) { }
         public bool OnVroomJoinCheck(IUser u, ushort v) { return true; }
         public void OnVroomJoin(IUser u) { }
         public void OnVroomPart(IUser u) { }
         public bool OnFlood(IUser u, ProtoMessage m) { return Say("Flood", u); }
         public void OnFileReceived(IUser u, string f, MimeMessage m) { }
         public bool OnPM(IUser u, IUser t, IPMObject pm) { return Say("PM", u); }
-        public void OnLoginRequested(IUser u) { Say("Login " + u.Level, u); }
+        public void OnLoginRequested(IUser u) { }
         public void OnError(string p, Exception e) { }
         public void OnLinkJoin(ILink r) { }
         public void OnLinkPart(ILink r) { }
@@ -53,7 +53,7 @@ namespace callisto.tests
         public void OnLinkCommand(IUser u, string c, IUser t, string a) { }
         public bool OnAvatarReceived(IUser u) { return Say("Avatar", u); }
         public bool OnPersonalReceived(IUser u, string m) { return Say("Personal", u); }
-        public void OnBotPM(IUser u, string t) { Say("BotPM " + t, u); }
+        public void OnBotPM(IUser u, string t) { }
     }
 }
 

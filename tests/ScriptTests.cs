@@ -43,14 +43,7 @@ namespace callisto.tests
 
         static AresClient Join(string name)
         {
-            AresClient c = new AresClient();
-            AresPacketWriter w = new AresPacketWriter();
-            w.WriteGuid(Guid.NewGuid()); w.WriteInt16(0); w.WriteByte(0); w.WriteInt16(0);
-            w.WriteIP(IPAddress.Loopback); w.WriteInt16(0); w.WriteInt32(0);
-            w.WriteString(name); w.WriteString("tests"); w.WriteIP(IPAddress.Loopback); w.WriteInt32(0);
-            for (int i = 0; i < 7; i++) w.WriteByte(0);
-            c.Send(ProtoMessage.Login, w);
-            return c;
+            return ChatTests.Login(name, wait: false);
         }
 
         static void Say(AresClient c, string text)

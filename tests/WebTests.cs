@@ -123,20 +123,6 @@ namespace callisto.tests
             Settings.ban_spambots = false;
         }
 
-        static AresClient Chat(string name)
-        {
-            AresClient c = new AresClient();
-            AresPacketWriter w = new AresPacketWriter();
-            w.WriteGuid(Guid.NewGuid());
-            w.WriteBytes(new byte[15]);
-            w.WriteString(name);
-            w.WriteString("Ares 2.1.7");
-            w.WriteBytes(new byte[] { 127, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 20, 1, 0, 0 });
-            c.Send(ProtoMessage.Login, w);
-            Assert.NotNull(c.WaitFor(ProtoMessage.LoginAck));
-            return c;
-        }
-
         static void Say(AresClient c, ProtoMessage msg, string text)
         {
             AresPacketWriter w = new AresPacketWriter();
@@ -154,7 +140,7 @@ namespace callisto.tests
         [Fact]
         public void WebUserJoinsTalksWithChatClientsAndParts()
         {
-            using (AresClient chat = Chat("chatter"))
+            using (AresClient chat = ChatTests.Login("chatter"))
             using (WebClient web = WebClient.Login("webby", Guid.NewGuid()))
             {
                 Assert.Equal("ACK:5:webby", web.WaitFor("ACK:"));
@@ -195,7 +181,7 @@ namespace callisto.tests
                 .GetField("plugins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ServerEvents.Plugins);
             plugins.Add(new CallistoPlugin { Name = "commands", Plugin = (IPlugin)new CommandPlugin().GetTransparentProxy() });
 
-            AresClient chat = Chat("chatter");
+            AresClient chat = ChatTests.Login("chatter");
             WebClient other = WebClient.Login("other", Guid.NewGuid());
             Assert.NotNull(other.WaitFor("USERLIST_END:"));
             using (chat) using (other)

@@ -202,6 +202,7 @@ namespace callisto.tests
                     Settings.js_infinite_enabled = true;
                     Say(a, "#loadscript spin.js");
                     Say(a, "#spin");
+                    TestServer.WaitUntil(() => Data(s, "spin.js", "log").EndsWith("spin\n"));
                     Assert.Equal("after\nloadscript spin.js\nspin\n", Data(s, "spin.js", "log"));
                 }
             }

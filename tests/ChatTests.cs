@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using ICallisto;
@@ -97,8 +96,7 @@ namespace callisto.tests
         static RecordingPlugin Plugin()
         {
             RecordingPlugin p = new RecordingPlugin();
-            ((List<CallistoPlugin>)typeof(CallistoPluginManager).GetField("plugins", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(ServerEvents.Plugins)).Add(new CallistoPlugin { Name = "rec", Plugin = p });
+            TestServer.AddPlugin("rec", p);
             return p;
         }
 

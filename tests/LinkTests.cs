@@ -43,8 +43,7 @@ namespace callisto.tests
             public static Spy Load()
             {
                 Spy spy = new Spy();
-                var list = (List<CallistoPlugin>)typeof(CallistoPluginManager).GetField("plugins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ServerEvents.Plugins);
-                list.Add(new CallistoPlugin { Name = "spy", Plugin = (IPlugin)spy.GetTransparentProxy() });
+                TestServer.AddPlugin("spy", (IPlugin)spy.GetTransparentProxy());
                 return spy;
             }
         }

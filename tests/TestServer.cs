@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using ICallisto;
 using Xunit;
@@ -52,6 +53,15 @@ namespace callisto.tests
                 if (DateTime.Now > end) throw new TimeoutException();
                 Thread.Sleep(20);
             }
+        }
+
+        /// <summary>
+        /// Puts a plug-in of the test straight into the room's list, as a loaded one.
+        /// </summary>
+        public static void AddPlugin(string name, IPlugin plugin)
+        {
+            ((List<CallistoPlugin>)typeof(CallistoPluginManager).GetField("plugins", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(ServerEvents.Plugins)).Add(new CallistoPlugin { Name = name, Plugin = plugin });
         }
 
         public void Dispose()

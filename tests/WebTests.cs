@@ -177,9 +177,7 @@ namespace callisto.tests
         [Fact]
         public void VroomChangeAndRenameAreSeenByOthers()
         {
-            var plugins = (List<CallistoPlugin>)typeof(CallistoPluginManager)
-                .GetField("plugins", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ServerEvents.Plugins);
-            plugins.Add(new CallistoPlugin { Name = "commands", Plugin = (IPlugin)new CommandPlugin().GetTransparentProxy() });
+            TestServer.AddPlugin("commands", (IPlugin)new CommandPlugin().GetTransparentProxy());
 
             AresClient chat = ChatTests.Login("chatter");
             WebClient other = WebClient.Login("other", Guid.NewGuid());

@@ -6,6 +6,8 @@ using Xunit;
 
 namespace callisto.tests
 {
+    // UpdateUserStatus reads Settings.allow_dc, which the window tests change.
+    [Collection("server")]
     public class PacketTests
     {
         static AresPacketReader Payload(byte[] frame, ProtoMessage expected)

@@ -43,14 +43,7 @@ namespace callisto.tests
 
         static AresClient Join(string name)
         {
-            AresClient c = new AresClient();
-            AresPacketWriter w = new AresPacketWriter();
-            w.WriteGuid(Guid.NewGuid()); w.WriteInt16(0); w.WriteByte(0); w.WriteInt16(0);
-            w.WriteIP(IPAddress.Loopback); w.WriteInt16(0); w.WriteInt32(0);
-            w.WriteString(name); w.WriteString("tests"); w.WriteIP(IPAddress.Loopback); w.WriteInt32(0);
-            for (int i = 0; i < 7; i++) w.WriteByte(0);
-            c.Send(ProtoMessage.Login, w);
-            return c;
+            return ChatTests.Login(name, wait: false);
         }
 
         static void Say(AresClient c, string text)
@@ -194,20 +187,23 @@ namespace callisto.tests
         {
             using (TestServer s = new TestServer())
             {
-                Script(s, "spin.js", "function onCommand(u, c, t, a) { for (i = 0; i < 5000000; i++) { } File.appendLine('log', c); }");
+                // The script cannot catch the stop, and it runs again on the next event.
+                Script(s, "spin.js", "function onCommand(u, c, t, a) { if (c == 'spin') try { for (i = 0; i < 5000000; i++) { } } catch (e) { }\n" +
+                    "  File.appendLine('log', c); }");
                 Start(s, "spin.js");
                 using (AresClient a = Join("Alice"))
                 {
                     Say(a, "#spin");
-                    Say(a, "#listscripts");
-                    Assert.True(Sees(a, ProtoMessage.NoSuch, "spin.js"));
                     Assert.Null(Data(s, "spin.js", "log"));
+                    Say(a, "#after");
+                    Assert.Equal("after\n", Data(s, "spin.js", "log"));
 
                     // The setting applies to scripts loaded after it changes.
                     Settings.js_infinite_enabled = true;
                     Say(a, "#loadscript spin.js");
                     Say(a, "#spin");
-                    Assert.Equal("spin\n", Data(s, "spin.js", "log"));
+                    TestServer.WaitUntil(() => Data(s, "spin.js", "log").EndsWith("spin\n"));
+                    Assert.Equal("after\nloadscript spin.js\nspin\n", Data(s, "spin.js", "log"));
                 }
             }
         }

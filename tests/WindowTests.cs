@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using ICallisto;
 using Xunit;
 
@@ -89,6 +93,38 @@ namespace callisto.tests
                     Assert.False(Settings.ServerRunning);
                     Assert.False(Connects());
                 }
+            }
+        }
+
+        /// <summary>A plug-in whose timer event is still running when Stop comes.</summary>
+        class SlowTimer : RealProxy
+        {
+            public ManualResetEvent started = new ManualResetEvent(false);
+            public volatile bool finished;
+            public SlowTimer() : base(typeof(IPlugin)) { }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                IMethodCallMessage m = (IMethodCallMessage)msg;
+                if (m.MethodName == "OnTimer") { started.Set(); Thread.Sleep(800); finished = true; }
+                Type rt = ((MethodInfo)m.MethodBase).ReturnType;
+                object r = rt == typeof(bool) ? (object)true : rt == typeof(string) ? m.Args[m.ArgCount - 1] : null;
+                return new ReturnMessage(r, m.Args, m.ArgCount, m.LogicalCallContext, m);
+            }
+        }
+
+        [Fact]
+        public void StopWaitsForTheServerThreadToLeaveItsLoop()
+        {
+            Settings.ServerPort = TestServer.FreePort();
+            SlowTimer slow = new SlowTimer();
+            using (Form1 window = new Form1())
+            {
+                TestServer.AddPlugin("slow", (IPlugin)slow.GetTransparentProxy());
+                window.StartStop();
+                Assert.True(slow.started.WaitOne(5000));
+                window.StartStop();
+                Assert.True(slow.finished);
             }
         }
 

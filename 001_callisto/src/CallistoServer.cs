@@ -21,6 +21,7 @@ namespace callisto
 
         public void Start()
         {
+            terminate = false;
             thread = new Thread(BackgroundWorker);
             thread.Start();
         }
@@ -28,6 +29,7 @@ namespace callisto
         public void Stop()
         {
             terminate = true;
+            thread.Join();
 
             try { tserver.Stop(); }
             catch { }
@@ -49,7 +51,7 @@ namespace callisto
             terminate = true;
         }
 
-        private bool terminate = false;
+        private volatile bool terminate = false;
         private void BackgroundWorker()
         {
             CallistoPluginStats.ResetStats();
@@ -60,8 +62,6 @@ namespace callisto
             Captcha.LoadGuids();
 
             Linker = new LinkClient();
-
-            terminate = false;
 
             tserver = new TcpListener(IPAddress.Any, Settings.ServerPort);
 

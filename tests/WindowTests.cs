@@ -93,6 +93,15 @@ namespace callisto.tests
         }
 
         [Fact]
+        public void AChatClientThatJoinsGetsTheRoomFont()
+        {
+            Settings.font = new AresFont(12, "Tahoma");
+            using (new TestServer())
+            using (AresClient a = ChatTests.Login("alice"))
+                Assert.True(ChatTests.Got(a, ProtoMessage.CallistoExtension, "\0\u000cTahoma\0"));
+        }
+
+        [Fact]
         public void TheAdminListIsSavedToPasswordsXml()
         {
             // A font size that the room screen does not offer, as a script may save, opens too.

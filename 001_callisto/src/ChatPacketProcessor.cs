@@ -209,6 +209,7 @@ namespace callisto
             userobj.SendPacket(ChatPacketHelpers.OpChange(userobj));
             UserPool.SendAvatars(userobj);
             UserPool.SendCustomFonts(userobj);
+            userobj.SendPacket(ChatPacketHelpers.CustomFont(Settings.font));
 
             if (!String.IsNullOrEmpty(Settings.Url[0]) && !String.IsNullOrEmpty(Settings.Url[1]))
                 userobj.SendPacket(ChatPacketHelpers.Url(Settings.Url[0], Settings.Url[1]));

@@ -102,6 +102,21 @@ namespace callisto.tests
         }
 
         [Fact]
+        public void FloodKicksAreCounted()
+        {
+            using (new TestServer())
+            using (AresClient a = ChatTests.Login("alice"))
+            using (AresClient b = ChatTests.Login("bob"))
+            {
+                AresPacketWriter spam = new AresPacketWriter();
+                spam.WriteString("spam");
+                for (int i = 0; i < 5; i++) { a.Send(ProtoMessage.Public, spam); b.Send(ProtoMessage.Public, spam); }
+                TestServer.WaitUntil(() => UserPool.UserCount == 0);
+                Assert.Equal(2u, new CallistoPluginStats().FloodCount);
+            }
+        }
+
+        [Fact]
         public void TheAdminListIsSavedToPasswordsXml()
         {
             // A font size that the room screen does not offer, as a script may save, opens too.

@@ -229,6 +229,7 @@ namespace callisto
             if (userobj.IsFlooding(text, time))
                 if (ServerEvents.OnFlood(userobj, msg))
                 {
+                    CallistoPluginStats.flood_count++;
                     userobj.Disconnect();
                     return true;
                 }

@@ -221,6 +221,18 @@ namespace callisto.tests
         }
 
         [Fact]
+        public void PrintShowsBooleansAndArraysAsJavaScriptDoes()
+        {
+            using (TestServer s = new TestServer())
+            {
+                Script(s, "pr.js", "function onJoin(u) { print(false); print([1,2,3]); }");
+                Start(s, "pr.js");
+                using (AresClient a = Join("Alice"))
+                    Assert.True(Sees(a, ProtoMessage.NoSuch, "false", "1,2,3"));
+            }
+        }
+
+        [Fact]
         public void PrintStopsAtTheLimitPerCallback()
         {
             using (TestServer s = new TestServer())

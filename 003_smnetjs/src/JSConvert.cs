@@ -69,7 +69,7 @@ namespace smnetjs
                         if (jsobj.Instances.TryGetValue(v, out o))
                             return o;
                     }
-                    break;
+                    return Marshal.PtrToStringAnsi(JS.JS_GetStringBytes(JS.JS_ValueToString(script.Context, v)));
             }
             return null;
         }

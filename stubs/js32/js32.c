@@ -1116,6 +1116,25 @@ API const char *JS_GetStringBytes(void *str)
 	return e ? e->str : "";
 }
 
+static duk_ret_t to_string_body(duk_context *ctx, void *udata)
+{
+	args_t *a = udata;
+	duk_size_t len;
+	const char *str;
+	push_jsval(a->cx, ctx, a->argv[0]);
+	str = duk_safe_to_lstring(ctx, -1, &len);
+	a->out = (void *) (intptr_t) new_string(a->cx, str, len);
+	duk_push_true(ctx);
+	return 1;
+}
+
+API void *JS_ValueToString(js32cx *cx, int32_t v)
+{
+	args_t a = { 0 };
+	a.argv = &v;
+	return run(cx, to_string_body, &a) ? a.out : NULL;
+}
+
 API int JS_NewNumberValue(js32cx *cx, double d, int32_t *rval)
 {
 	*rval = new_double(cx, d);

@@ -22,14 +22,14 @@ namespace CallistoScript.Statics
         public static void print(object text)
         {
             if (printCount++ < PrintLimit)
-                Callisto.Print(text == null ? "null" : text.ToString());
+                Callisto.Print(text == null ? "null" : (text is bool) ? ((bool) text ? "true" : "false") : text.ToString());
         }
 
         public static void print(object userobj, object text)
         {
             if (printCount++ < PrintLimit)
                 if (userobj is CallistoUser && ((CallistoUser)userobj).Owner != null)
-                    Callisto.Print(((CallistoUser)userobj).Owner, text == null ? "null" : text.ToString());
+                    Callisto.Print(((CallistoUser)userobj).Owner, text == null ? "null" : (text is bool) ? ((bool) text ? "true" : "false") : text.ToString());
         }
 
         /// <summary>

@@ -124,6 +124,24 @@ namespace callisto.tests
         }
 
         [Fact]
+        public void PartDropsOnlyTheUserOfThatNameAmongSameAddressUsers()
+        {
+            Settings.RoomLinking = true;
+            using (TestServer server = new TestServer())
+            using (AresClient ann = ChatTests.Login("ann"))
+            using (AresClient peer = Accepted(Spy.Load()))
+            {
+                Send(peer, ChatPacketHelpers.Join(Remote("bob"), true));
+                Send(peer, ChatPacketHelpers.Join(Remote("carl"), true));
+                Send(peer, ChatPacketHelpers.Part(Remote("carl")));
+                Assert.True(ChatTests.Got(ann, ProtoMessage.Part, "carl"));
+
+                Send(peer, ChatPacketHelpers.Public("bob", "still here"));
+                Assert.True(ChatTests.Got(ann, ProtoMessage.Public, "still here"));
+            }
+        }
+
+        [Fact]
         public void LinkedAdminCommandReachesPluginsOnlyWhenAllowed()
         {
             Settings.RoomLinking = true;

@@ -67,7 +67,7 @@ namespace callisto
                 case ProtoMessage.Part:
                     luo = Find(packet.ReadString());
                     if (luo == null) break;
-                    link.linked_users.Remove(luo);
+                    link.linked_users.RemoveAll(u => u.name == luo.name);
 
                     if (luo.visible)
                     {

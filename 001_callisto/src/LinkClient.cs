@@ -255,6 +255,7 @@ namespace callisto
                     if (u.visible)
                     {
                         UserPool.BroadcastToVroom(0, LinkPacketHelpers.Part(u));
+                        WebPool.BroadcastAresPart(u);
                         ServerEvents.OnPart(u);
                     }
                 }

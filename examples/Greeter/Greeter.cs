@@ -62,6 +62,10 @@ namespace Greeter
             }
             else if (text == "!link")
                 Host.Print(userobj, Host.Room.Name + " is " + Host.Hashlink.Decode(Host.Room.Hashlink).Name + (Host.Linker.IsLinked ? ", linked to " + Host.Linker.Name : ", not linked"));
+            else if (text.StartsWith("!link ") && userobj.Level > AdminLevel.None)
+                Host.Linker.Connect(arg);
+            else if (text == "!unlink" && userobj.Level > AdminLevel.None)
+                Host.Linker.Disconnect();
             else if (text.StartsWith("!zip "))
             {
                 byte[] data = Host.Zip.Compress(Encoding.UTF8.GetBytes(arg));

@@ -19,17 +19,19 @@ namespace CallistoScript.Statics
         /// </summary>
         internal const int PrintLimit = 50;
 
-        public static void print(object text)
+        // The text is a string, so the binding converts what a script passes as JavaScript
+        // would: false and true print as "false" and "true".
+        public static void print(string text)
         {
             if (printCount++ < PrintLimit)
-                Callisto.Print(text == null ? "null" : (text is bool) ? ((bool) text ? "true" : "false") : text.ToString());
+                Callisto.Print(text ?? "null");
         }
 
-        public static void print(object userobj, object text)
+        public static void print(object userobj, string text)
         {
             if (printCount++ < PrintLimit)
                 if (userobj is CallistoUser && ((CallistoUser)userobj).Owner != null)
-                    Callisto.Print(((CallistoUser)userobj).Owner, text == null ? "null" : (text is bool) ? ((bool) text ? "true" : "false") : text.ToString());
+                    Callisto.Print(((CallistoUser)userobj).Owner, text ?? "null");
         }
 
         /// <summary>

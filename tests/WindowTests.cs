@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using ICallisto;
 using Xunit;
@@ -97,20 +94,11 @@ namespace callisto.tests
         }
 
         /// <summary>A plug-in whose timer event is still running when Stop comes.</summary>
-        class SlowTimer : RealProxy
+        class SlowTimer : RecordingPlugin, IPlugin
         {
             public ManualResetEvent started = new ManualResetEvent(false);
             public volatile bool finished;
-            public SlowTimer() : base(typeof(IPlugin)) { }
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                IMethodCallMessage m = (IMethodCallMessage)msg;
-                if (m.MethodName == "OnTimer") { started.Set(); Thread.Sleep(800); finished = true; }
-                Type rt = ((MethodInfo)m.MethodBase).ReturnType;
-                object r = rt == typeof(bool) ? (object)true : rt == typeof(string) ? m.Args[m.ArgCount - 1] : null;
-                return new ReturnMessage(r, m.Args, m.ArgCount, m.LogicalCallContext, m);
-            }
+            public new void OnTimer() { started.Set(); Thread.Sleep(800); finished = true; }
         }
 
         [Fact]
@@ -120,7 +108,7 @@ namespace callisto.tests
             SlowTimer slow = new SlowTimer();
             using (Form1 window = new Form1())
             {
-                TestServer.AddPlugin("slow", (IPlugin)slow.GetTransparentProxy());
+                TestServer.AddPlugin("slow", slow);
                 window.StartStop();
                 Assert.True(slow.started.WaitOne(5000));
                 window.StartStop();

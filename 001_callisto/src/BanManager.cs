@@ -93,9 +93,10 @@ namespace callisto
         /// </summary>
         public static void Load()
         {
+            FileStream file = null;
             try
             {
-                FileStream file = new FileStream(Settings.Path + "bans.xml", FileMode.Open);
+                file = new FileStream(Settings.Path + "bans.xml", FileMode.Open);
                 XmlReader reader = XmlReader.Create(new StreamReader(file));
                 reader.MoveToContent();
                 reader.ReadSubtree().ReadToFollowing("bans");
@@ -140,6 +141,8 @@ namespace callisto
             }
             catch
             {
+                try { file.Close(); }
+                catch { }
                 return;
             }
         }
@@ -148,11 +151,12 @@ namespace callisto
         /// </summary>
         public static void Save()
         {
+            XmlWriter xmlwriter = null;
             try
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
-                XmlWriter xmlwriter = XmlWriter.Create(Settings.Path + "bans.xml", settings);
+                xmlwriter = XmlWriter.Create(Settings.Path + "bans.xml", settings);
 
                 xmlwriter.WriteStartDocument();
                 xmlwriter.WriteStartElement("bans");
@@ -180,6 +184,8 @@ namespace callisto
             }
             catch
             {
+                try { xmlwriter.Close(); }
+                catch { }
                 return;
             }
         }
@@ -206,7 +212,7 @@ namespace callisto
         /// Only setting false acts: it clears the flag and saves at once. Setting true does
         /// nothing, so re-banning goes through AddBan.
         /// </summary>
-        public bool Banned { get { return true; } set { if (!value) { banned = false; BanManager.Save(); } } }
+        public bool Banned { get { return banned; } set { if (!value) { banned = false; BanManager.Save(); } } }
         public IBan NextUser { get { return BanManager.GetNextBanned(this); } }
     }
 }

@@ -150,7 +150,10 @@ namespace callisto
                     if (i > -1)
                         UserPool.Pool[i] = new UserObject(so, (ushort)i, time);
                     else
+                    {
                         so.Disconnect(false);
+                        so.Close();
+                    }
                 }
             }
         }

@@ -26,6 +26,7 @@ namespace callisto
                 Emoticons.Pic[i] = new Bitmap(16, 16);
                 Graphics g1 = Graphics.FromImage(Emoticons.Pic[i]);
                 g1.DrawImage(emoticons, new Rectangle(0, 0, 16, 16), EmoticonRectangle(i), GraphicsUnit.Pixel);
+                g1.Dispose();
                 Emoticons.Pic[i].MakeTransparent(Color.Magenta);
             }
 

@@ -20,9 +20,10 @@ namespace callisto
             // list, and a failure partway through keeps the items read up to that point.
             Items = new List<PasswordItem>();
 
+            FileStream file = null;
             try
             {
-                FileStream file = new FileStream(Settings.Path + "passwords.xml", FileMode.Open);
+                file = new FileStream(Settings.Path + "passwords.xml", FileMode.Open);
                 XmlReader reader = XmlReader.Create(new StreamReader(file), null);
                 reader.MoveToContent();
                 reader.ReadSubtree().ReadToFollowing("passwords");
@@ -45,7 +46,11 @@ namespace callisto
                 file.Flush();
                 file.Close();
             }
-            catch { }
+            catch
+            {
+                try { file.Close(); }
+                catch { }
+            }
         }
 
         /// <summary>
@@ -54,12 +59,13 @@ namespace callisto
         /// </summary>
         public static void Save()
         {
+            XmlWriter writer = null;
             try
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
 
-                XmlWriter writer = XmlWriter.Create(Settings.Path + "passwords.xml", settings);
+                writer = XmlWriter.Create(Settings.Path + "passwords.xml", settings);
                 writer.WriteStartDocument();
                 writer.WriteStartElement("passwords");
 
@@ -78,7 +84,11 @@ namespace callisto
                 writer.Flush();
                 writer.Close();
             }
-            catch { }
+            catch
+            {
+                try { writer.Close(); }
+                catch { }
+            }
         }
     }
 }

@@ -106,9 +106,10 @@ namespace callisto
 
             // Any exception stops reading, so entries after a bad one are not loaded. A missing
             // plugins.xml just leaves the loaded list empty.
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(Settings.Path + "plugins.xml", FileMode.Open);
+                fs = new FileStream(Settings.Path + "plugins.xml", FileMode.Open);
                 XmlReader reader = XmlReader.Create(new StreamReader(fs));
 
                 reader.MoveToContent();
@@ -148,6 +149,8 @@ namespace callisto
             }
             catch
             {
+                try { fs.Close(); }
+                catch { }
             }
         }
 
@@ -158,11 +161,12 @@ namespace callisto
         /// </summary>
         private void UpdateAutoLoadList()
         {
+            XmlWriter writer = null;
             try
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
-                XmlWriter writer = XmlWriter.Create(Settings.Path + "plugins.xml", settings);
+                writer = XmlWriter.Create(Settings.Path + "plugins.xml", settings);
                 writer.WriteStartDocument();
                 writer.WriteStartElement("plugins");
 
@@ -181,6 +185,8 @@ namespace callisto
             }
             catch
             {
+                try { writer.Close(); }
+                catch { }
             }
         }
 

@@ -40,6 +40,9 @@ namespace callisto
             // differ from what is drawn.
             String text_out = " " + Helpers.FormatAresColorCodes(TopicText);
             int text_width = ares.PaintText(args, text_out);
+            args.Font.Dispose();
+            tmp_graphics.Dispose();
+            tmp_bitmap.Dispose();
 
             // Adds 10 px padding with a 64 px minimum, at a height of 40. For example, width 200
             // gives 210×40 and width 30 gives 64×40. A width of zero gives a 0×0 tip.
@@ -54,8 +57,10 @@ namespace callisto
             // A zero-size tip, set when nothing measured, draws nothing.
             if (e.Bounds.Width > 0 && e.Bounds.Height > 0) {
                 e.Graphics.FillRectangle(Brushes.LightGoldenrodYellow, e.Bounds);
-                e.Graphics.DrawRectangle(new Pen(Brushes.Black, 1), new Rectangle(e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1));
-                e.Graphics.DrawString("Preview:", new System.Drawing.Font("Verdana", 8.0f, FontStyle.Regular, GraphicsUnit.Point, 0), Brushes.Black, new PointF(e.Bounds.X + 3, e.Bounds.Y + 2));
+                e.Graphics.DrawRectangle(Pens.Black, new Rectangle(e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1));
+                System.Drawing.Font label_font = new System.Drawing.Font("Verdana", 8.0f, FontStyle.Regular, GraphicsUnit.Point, 0);
+                e.Graphics.DrawString("Preview:", label_font, Brushes.Black, new PointF(e.Bounds.X + 3, e.Bounds.Y + 2));
+                label_font.Dispose();
 
                 // The topic row sits 16 px down, below the "Preview:" label.
                 Rectangle rect = new Rectangle(e.Bounds.X, e.Bounds.Y + 16, e.Bounds.Width, 16);
@@ -64,6 +69,7 @@ namespace callisto
 
                 String text_out = " " + Helpers.FormatAresColorCodes(TopicText);
                 int text_width = ares.PaintText(args, text_out);
+                args.Font.Dispose();
             }
         }
     }

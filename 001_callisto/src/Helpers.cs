@@ -201,7 +201,7 @@ namespace callisto
             userobj.name = Regex.Replace(userobj.name, "\"", "", RegexOptions.IgnoreCase);
             userobj.name = Regex.Replace(userobj.name, "/", "", RegexOptions.IgnoreCase);
             userobj.name = Regex.Replace(userobj.name, @"\\", "", RegexOptions.IgnoreCase);
-            userobj.name = Regex.Replace(userobj.name, "www.", "", RegexOptions.IgnoreCase);
+            userobj.name = Regex.Replace(userobj.name, @"www\.", "", RegexOptions.IgnoreCase);
 
             // Limit name to 20 chars if too long
             while (Encoding.UTF8.GetByteCount(userobj.name) > 20)
@@ -224,7 +224,7 @@ namespace callisto
             userobj.name = Regex.Replace(userobj.name, "\"", "", RegexOptions.IgnoreCase);
             userobj.name = Regex.Replace(userobj.name, "/", "", RegexOptions.IgnoreCase);
             userobj.name = Regex.Replace(userobj.name, @"\\", "", RegexOptions.IgnoreCase);
-            userobj.name = Regex.Replace(userobj.name, "www.", "", RegexOptions.IgnoreCase);
+            userobj.name = Regex.Replace(userobj.name, @"www\.", "", RegexOptions.IgnoreCase);
 
             // Limit name to 20 chars if too long
             while (Encoding.UTF8.GetByteCount(userobj.name) > 20)
@@ -256,7 +256,7 @@ namespace callisto
             proposed_name = Regex.Replace(proposed_name, "\"", "", RegexOptions.IgnoreCase);
             proposed_name = Regex.Replace(proposed_name, "/", "", RegexOptions.IgnoreCase);
             proposed_name = Regex.Replace(proposed_name, @"\\", "", RegexOptions.IgnoreCase);
-            proposed_name = Regex.Replace(proposed_name, "www.", "", RegexOptions.IgnoreCase);
+            proposed_name = Regex.Replace(proposed_name, @"www\.", "", RegexOptions.IgnoreCase);
 
 
             //Deny setting it to nothing
@@ -301,7 +301,7 @@ namespace callisto
             proposed_name = Regex.Replace(proposed_name, "\"", "", RegexOptions.IgnoreCase);
             proposed_name = Regex.Replace(proposed_name, "/", "", RegexOptions.IgnoreCase);
             proposed_name = Regex.Replace(proposed_name, @"\\", "", RegexOptions.IgnoreCase);
-            proposed_name = Regex.Replace(proposed_name, "www.", "", RegexOptions.IgnoreCase);
+            proposed_name = Regex.Replace(proposed_name, @"www\.", "", RegexOptions.IgnoreCase);
 
 
             //Deny setting it to nothing

@@ -254,8 +254,8 @@ namespace callisto
 
         public override bool Equals(object obj)
         {
-            ICallisto.IUser t = (ICallisto.IUser)obj;
-            return this.Guid.Equals(t.Guid) || this.ExternalIP.Equals(t.ExternalIP);
+            ICallisto.IUser t = obj as ICallisto.IUser;
+            return t != null && (this.Guid.Equals(t.Guid) || this.ExternalIP.Equals(t.ExternalIP));
         }
 
         public override int GetHashCode()

@@ -235,8 +235,8 @@ namespace callisto
                 PluginListboxItem item;
                 if ((item = available_list.Find(x => x.plugin_name == (string)((ListBox)sender).Items[i])) != null)
                 {
-                    // The reload branch leaves loaded_list and plugins.xml untouched, because the
-                    // plugin's entry is unchanged.
+                    // A successful reload leaves loaded_list and plugins.xml untouched, because the
+                    // plugin's entry is unchanged. A failed one drops the killed plugin from both.
                     if (loaded_list.Find(x => x.plugin_name == item.plugin_name) != null)
                     {
                         ServerEvents.Plugins.KillPlugin(item);
@@ -252,7 +252,12 @@ namespace callisto
                             catch { }
                         }
                         else
+                        {
+                            listBox1.Items.Remove(loaded_list.Find(x => x.plugin_name == item.plugin_name));
+                            loaded_list.RemoveAll(x => x.plugin_name == item.plugin_name);
+                            UpdateAutoLoadList();
                             MessageBox.Show("Failed in loading plugin!");
+                        }
                     }
                     else
                     {
@@ -795,7 +800,7 @@ namespace callisto
         }
         public void Print(IUser user, object text)
         {
-            if (user != null)
+            if (user != null && text != null)
                 user.SendPrint(text.ToString());
         }
         public void Print(object text)

@@ -137,8 +137,7 @@ namespace callisto
             foreach (UserObject user in Pool)
             {
                 if (!user.Connected) continue;
-                // Emotes from users in this room are sent even if that user has not finished
-                // logging in, since only Connected is checked here.
+                if (!user.logged_in) continue;
                 if (user.vroom != userobj.vroom) continue;
                 if (!user.supports_custom_emotes) continue;
 
@@ -696,8 +695,9 @@ namespace callisto
                             // The OpChange goes only to the user whose level changed.
                             user.SendPacket(ChatPacketHelpers.OpChange(user));
 
-                            // The status update goes to the link whatever the user's room is.
-                            if (CallistoServer.Linker.IsLinking)
+                            // The status update goes to the link only for room 0, the room shared
+                            // with linked servers.
+                            if (CallistoServer.Linker.IsLinking && user.vroom == 0)
                                 CallistoServer.Linker.SendPacket(
                                     ChatPacketHelpers.UpdateUserStatus(user));
                         }

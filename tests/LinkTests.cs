@@ -19,7 +19,7 @@ namespace callisto.tests
         /// <summary>
         /// A plug-in that records each event it gets as "Name:arg,arg".
         /// </summary>
-        class Spy : RealProxy
+        internal class Spy : RealProxy
         {
             public List<string> calls = new List<string>();
             public Spy() : base(typeof(IPlugin)) { }
@@ -48,17 +48,17 @@ namespace callisto.tests
             }
         }
 
-        static void Send(AresClient peer, byte[] frame)
+        internal static void Send(AresClient peer, byte[] frame)
         {
             peer.Tcp.GetStream().Write(frame, 0, frame.Length);
         }
 
-        static UserObject Remote(string name)
+        internal static UserObject Remote(string name)
         {
             return new UserObject { name = name, version = "Ares 2.1.1.3035", region = "r" };
         }
 
-        static AresClient Accepted(Spy spy)
+        internal static AresClient Accepted(Spy spy)
         {
             AresClient peer = new AresClient();
             Send(peer, LinkPacketHelpers.RequestLinkPacket());

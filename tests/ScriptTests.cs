@@ -126,6 +126,24 @@ namespace callisto.tests
         }
 
         [Fact]
+        public void LinkCommandWithoutATargetReachesScripts()
+        {
+            Settings.RoomLinking = true; Settings.AdminLinking = true;
+            using (TestServer s = new TestServer())
+            {
+                Script(s, "lk.js", "function onLinkCommand(u, c, t, a) { File.appendLine('log', u.name + ' ' + c + ' ' + (t == null) + ' ' + a); }");
+                Start(s, "lk.js");
+                using (AresClient peer = LinkTests.Accepted(LinkTests.Spy.Load()))
+                {
+                    LinkTests.Send(peer, ChatPacketHelpers.Join(LinkTests.Remote("boss"), true));
+                    LinkTests.Send(peer, LinkPacketHelpers.AdminCommand("boss", "nobody", "ban", "later"));
+                    TestServer.WaitUntil(() => Data(s, "lk.js", "log") == "boss ban true later\n");
+                }
+            }
+            Settings.AdminLinking = false;
+        }
+
+        [Fact]
         public void ScriptFileRoomAndRegistryObjectsWork()
         {
             using (TestServer s = new TestServer())

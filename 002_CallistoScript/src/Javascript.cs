@@ -1042,9 +1042,8 @@ namespace CallistoScript
             {
                 if (Callisto.Script.ScriptEnabled)
                 {
-                    // Both the sender and the target are required, so link commands without a
-                    // target never reach scripts.
-                    if (userobj != null && target != null)
+                    // The target is optional: scripts get null when the command names none.
+                    if (userobj != null)
                     {
                         for (int i = 0; i < ScriptPool.Pool.Count; i++)
                         {
@@ -1054,7 +1053,7 @@ namespace CallistoScript
 
                             Script s = ScriptPool.Pool[i];
 
-                            s.Scope.CallFunction<Action>("onLinkCommand", JSUserPools.GetJSUser(userobj), command, JSUserPools.GetJSUser(target), args);
+                            s.Scope.CallFunction<Action>("onLinkCommand", JSUserPools.GetJSUser(userobj), command, target == null ? null : JSUserPools.GetJSUser(target), args);
                         }
                     }
                 }

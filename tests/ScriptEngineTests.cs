@@ -14,13 +14,14 @@ namespace callisto.tests
         public static void boom() { throw new InvalidOperationException("boom"); }
     }
 
-    [JSEmbedded(Name = "Counter")]
+    [JSEmbedded(Name = "Counter", Indexed = true)]
     public class EngineCounter
     {
         public int count;
         public string label { get; set; }
         public EngineCounter(string label) { this.label = label; }
         public int add(int n) { return count += n; }
+        public int this[short n] { get { return count; } set { count = value; } }
     }
 
     public static class EngineGlobal { }
@@ -75,6 +76,12 @@ namespace callisto.tests
         public void ListIndexerReadsAndWritesFromScript()
         {
             Assert.Equal("az2true", script.Eval<string>("var l = new List(); l.add('a'); l.add(5); l[1] = 'z'; l[0] + l[1] + l.length + (l[7] === null)"));
+        }
+
+        [Fact]
+        public void IndexerWithAShortIndexIsWritten()
+        {
+            Assert.Equal(14, script.Eval<int>("var c = new Counter('a'); c[2] = 7; c[2] + c.count"));
         }
 
         [Fact]

@@ -623,7 +623,7 @@ namespace smnetjs
 
         /// <summary>
         /// Indexer setter with the same integer-id rule. The value is converted to the indexer's
-        /// property type, and the index is passed as converted from the jsval.
+        /// property type, and the index to its single parameter type, as the getter does.
         /// </summary>
         private JSPropertyOp SetIndexPropertyCallback(MemberInfo info)
         {
@@ -637,6 +637,7 @@ namespace smnetjs
                             Object vid = JSConvert.FromJSVal(script, id);
                             Object o = JSConvert.FromJSVal(script, System.Runtime.InteropServices.Marshal.ReadInt32(vp));
                             if (!indexer.CanWrite ||
+                                !JSConvert.ChangeType(script, ref vid, indexer.GetIndexParameters()[0].ParameterType) ||
                                 !JSConvert.ChangeType(script, ref o, indexer.PropertyType))
                                 return false;
                             foreach (JSObject info1 in script.Objects)

@@ -58,6 +58,7 @@ namespace CallistoScript.Objects
                 MemoryStream s = new MemoryStream();
                 x.Save(s, System.Drawing.Imaging.ImageFormat.Jpeg);
                 this._image = s.ToArray();
+                x.Dispose();
                 return true;
             }
             return false;
@@ -75,6 +76,7 @@ namespace CallistoScript.Objects
                     MemoryStream s = new MemoryStream();
                     x.Save(s, System.Drawing.Imaging.ImageFormat.Jpeg);
                     this._image = s.ToArray();
+                    x.Dispose();
                     return true;
                 }
                 catch { return false; }
@@ -94,6 +96,7 @@ namespace CallistoScript.Objects
                     MemoryStream s = new MemoryStream();
                     x.Save(s, System.Drawing.Imaging.ImageFormat.Jpeg);
                     this._image = s.ToArray();
+                    x.Dispose();
                     return true;
                 }
                 catch { return false; }
@@ -115,6 +118,7 @@ namespace CallistoScript.Objects
                     MemoryStream s = new MemoryStream();
                     x.Save(s, System.Drawing.Imaging.ImageFormat.Jpeg);
                     this._image = s.ToArray();
+                    x.Dispose();
                     return true;
                 }
                 catch { return false; }
@@ -131,11 +135,14 @@ namespace CallistoScript.Objects
                     Bitmap x = new Bitmap(new MemoryStream(this._image));
                     // Blur returns a new bitmap, so the result must be reassigned before saving,
                     // unlike GrayScale and Sphere which change x in place.
+                    Bitmap decoded = x;
                     x = AvatarEffects.Blur(x, new Rectangle(0, 0, x.Width, x.Height), 2);
+                    decoded.Dispose();
 
                     MemoryStream s = new MemoryStream();
                     x.Save(s, System.Drawing.Imaging.ImageFormat.Jpeg);
                     this._image = s.ToArray();
+                    x.Dispose();
                     return true;
                 }
                 catch { return false; }

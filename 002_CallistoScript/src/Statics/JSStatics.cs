@@ -30,13 +30,12 @@ namespace CallistoScript.Statics
                 if (s != null)
                 {
                     // CurrentScript decides which data folder file calls use, so it is switched to
-                    // the target for the evaluation and restored afterwards; an exception in the
-                    // evaluated code skips the restore.
+                    // the target for the evaluation and restored afterwards, also when the
+                    // evaluated code throws.
                     string tmp = ScriptPool.CurrentScript;
                     ScriptPool.CurrentScript = (string)arg1;
-                    string ret = s.Scope.Eval<string>((string)arg2);
-                    ScriptPool.CurrentScript = tmp;
-                    return ret;
+                    try { return s.Scope.Eval<string>((string)arg2); }
+                    finally { ScriptPool.CurrentScript = tmp; }
                 }
             }
             return null;
@@ -82,8 +81,8 @@ namespace CallistoScript.Statics
                     {
                         string tmp = ScriptPool.CurrentScript;
                         ScriptPool.CurrentScript = (string)arg1;
-                        s.Scope.Eval<Action>(source);
-                        ScriptPool.CurrentScript = tmp;
+                        try { s.Scope.Eval<Action>(source); }
+                        finally { ScriptPool.CurrentScript = tmp; }
                     }
                 }
             }
@@ -251,7 +250,7 @@ namespace CallistoScript.Statics
         {
             string[] illegals = { "..", "/", "\\", " " };
             bool ok = false;
-            if (filename is string)
+            if (filename is string && text != null)
                 if (((string)filename).Length > 1 && illegals.Count(x => ((string)filename).Contains(x)) == 0)
                     ok = true;
 
@@ -283,7 +282,7 @@ namespace CallistoScript.Statics
         {
             string[] illegals = { "..", "/", "\\", " " };
             bool ok = false;
-            if (filename is string)
+            if (filename is string && text != null)
                 if (((string)filename).Length > 1 && illegals.Count(x => ((string)filename).Contains(x)) == 0)
                     ok = true;
 

@@ -95,7 +95,7 @@ namespace CallistoScript.Statics
             RegistryKey callisto_key = Registry.CurrentUser.OpenSubKey(@"Software\callisto", false);
             // The parent key and the script's key are created on first write.
             if (callisto_key == null)
-                Registry.CurrentUser.CreateSubKey(@"Software\callisto");
+                Registry.CurrentUser.CreateSubKey(@"Software\callisto").Close();
             else
                 callisto_key.Close();
 
@@ -103,7 +103,7 @@ namespace CallistoScript.Statics
 
             if (callisto_key == null)
             {
-                Registry.CurrentUser.CreateSubKey(@"Software\callisto\" + scriptname);
+                Registry.CurrentUser.CreateSubKey(@"Software\callisto\" + scriptname).Close();
                 callisto_key = Registry.CurrentUser.OpenSubKey(@"Software\callisto\" + scriptname, true);
             }
 

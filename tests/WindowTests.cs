@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
@@ -137,6 +138,20 @@ namespace callisto.tests
                 for (int i = 0; i < 5; i++) { a.Send(ProtoMessage.Public, spam); b.Send(ProtoMessage.Public, spam); }
                 TestServer.WaitUntil(() => UserPool.UserCount == 0);
                 Assert.Equal(2u, new CallistoPluginStats().FloodCount);
+            }
+        }
+
+        [Fact]
+        public void TheTopicPreviewMeasuresEachCharacterInItsOwnFont()
+        {
+            AresTextWriter writer = new AresTextWriter();
+            using (Bitmap bitmap = new Bitmap(1, 1))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                Func<float, int> width = size => writer.PaintText(new AresTextWriterArgs(graphics, new Rectangle(0, 0, 1024, 64),
+                    new Font("Verdana", size), 16, Color.Black, Color.White, true, 0, 0, true, true), "W");
+                int small = width(8), big = width(32);
+                Assert.True(big > 3 * small, small + " / " + big);
             }
         }
 

@@ -128,7 +128,8 @@ namespace callisto
 
                                 //Draw the emote background
                                 if (!backcolor.Equals(Color.Transparent))
-                                    graphics.FillRectangle(new SolidBrush(backcolor), new Rectangle(xPos + 2, e.Bounds.Y, e.EmoticonWidth, e.Bounds.Height));
+                                    using (SolidBrush brush = new SolidBrush(backcolor))
+                                        graphics.FillRectangle(brush, new Rectangle(xPos + 2, e.Bounds.Y, e.EmoticonWidth, e.Bounds.Height));
                                 // draw emoticon
                                 em.MakeTransparent(Color.Magenta);
                                 graphics.DrawImage(em, xPos + 2, yPos_Emote, e.EmoticonWidth, e.EmoticonWidth);
@@ -167,23 +168,29 @@ namespace callisto
 
         private int DrawChar(AresTextWriterArgs e, string text, int pos)
         {
-            Font font = BuildFont(e.Font);
+            using Font font = BuildFont(e.Font);
             Size size = new Size();
 
-            GetTextExtentPointW(e.Graphics.GetHdc().ToInt32(), Encoding.Unicode.GetBytes(text), text.Length, ref size);
+            // Measured with the character's own font selected, as it is drawn below.
+            IntPtr hdc = e.Graphics.GetHdc();
+            IntPtr hfont = font.ToHfont();
+            IntPtr old = SelectObject(hdc, hfont);
+            GetTextExtentPointW(hdc.ToInt32(), Encoding.Unicode.GetBytes(text), text.Length, ref size);
+            SelectObject(hdc, old);
+            DeleteObject(hfont);
             e.Graphics.ReleaseHdc();
 
             if ((size.Width + 2 + pos) > e.Bounds.Right)
                 return size.Width;
 
             if (!backcolor.Equals(Color.Transparent))
-                e.Graphics.FillRectangle(new SolidBrush(backcolor), new Rectangle(pos, e.Bounds.Top, size.Width + 2, e.Bounds.Height));
+                using (SolidBrush brush = new SolidBrush(backcolor))
+                    e.Graphics.FillRectangle(brush, new Rectangle(pos, e.Bounds.Top, size.Width + 2, e.Bounds.Height));
          
 
-            IntPtr hdc = e.Graphics.GetHdc();
-            IntPtr hfont = font.ToHfont();
-            SelectObject(hdc, hfont);
-            DeleteObject(hfont);           
+            hdc = e.Graphics.GetHdc();
+            hfont = font.ToHfont();
+            old = SelectObject(hdc, hfont);
             SetBkMode(hdc, 1);
             SetTextColor(hdc, GetRGB(forecolor));
             if (!backcolor.Equals(Color.Transparent))
@@ -193,6 +200,8 @@ namespace callisto
             int whatever = 0;
             Rectangle n = e.Bounds;
             ExtTextOutW(hdc, pos, e.Bounds.Top + e.OffsetY, 0, ref n, Encoding.Unicode.GetBytes(text), text.Length, ref whatever);
+            SelectObject(hdc, old);
+            DeleteObject(hfont);
             e.Graphics.ReleaseHdc(hdc);
       
             return size.Width;

@@ -7,9 +7,11 @@
  * Under Mono, Graphics.GetHdc hands out the libgdiplus graphics object and Font.ToHfont the
  * libgdiplus font object, so this library paints with libgdiplus itself. It keeps one device
  * state (text colour, background colour and mode, selected font) for the whole process, as only
- * the UI thread paints. A font passed to SelectObject is copied, because its owner deletes it
- * right away. GetTextExtentPointW gets a 32-bit cut of the handle, so it measures on a scratch
- * graphics of its own with the selected font (a 13 px sans-serif before any is selected).
+ * the UI thread paints. A font passed to SelectObject is copied, because its owner may delete it
+ * while it is still selected. SelectObject hands back the font it replaces, so that the caller
+ * can select it again: before any other, the device context's own, a 13 px sans-serif that this
+ * library keeps. GetTextExtentPointW gets a 32-bit cut of the handle, so it measures on a scratch
+ * graphics of its own with the selected font.
  */
 #include <stdint.h>
 #include <stddef.h>
@@ -42,7 +44,7 @@ GpStatus GdipGetImageGraphicsContext(void *image, void **graphics);
 
 static uint32_t text_color = 0, back_color = 0xFFFFFF;
 static int back_mode = OPAQUE;
-static void *selected = NULL, *selected_font = NULL, *scratch = NULL, *format = NULL;
+static void *selected = NULL, *selected_font = NULL, *stock_font = NULL, *scratch = NULL, *format = NULL;
 
 /* COLORREF is 0x00BBGGRR; GDI+ takes 0xAARRGGBB. */
 static uint32_t argb(uint32_t c)
@@ -64,14 +66,19 @@ static void *text_format(void)
     return format;
 }
 
-static void *current_font(void)
+static void *stock(void)
 {
-    if (selected_font == NULL) {
+    if (stock_font == NULL) {
         void *family;
         GdipGetGenericFontFamilySansSerif(&family);
-        GdipCreateFont(family, 13.0f, 0, UNIT_PIXEL, &selected_font);
+        GdipCreateFont(family, 13.0f, 0, UNIT_PIXEL, &stock_font);
     }
-    return selected_font;
+    return stock_font;
+}
+
+static void *current_font(void)
+{
+    return selected_font != NULL ? selected_font : stock();
 }
 
 static RectF measure(void *graphics, const uint16_t *text, int count)
@@ -105,8 +112,12 @@ int SetBkMode(void *hdc, int mode)
 
 void *SelectObject(void *hdc, void *font)
 {
-    void *old = selected, *clone = NULL;
-    if (font != NULL && GdipCloneFont(font, &clone) == 0) {
+    void *old = selected != NULL ? selected : stock(), *clone = NULL;
+    if (font == stock()) {
+        if (selected_font != NULL)
+            GdipDeleteFont(selected_font);
+        selected_font = selected = NULL;
+    } else if (font != NULL && GdipCloneFont(font, &clone) == 0) {
         if (selected_font != NULL)
             GdipDeleteFont(selected_font);
         selected_font = clone;

@@ -220,6 +220,14 @@ namespace callisto.tests
         }
 
         [Fact]
+        public void OldHandshakeKeyBytesMayHoldALineEnd()
+        {
+            using (WebClient web = new WebClient())
+                Assert.StartsWith("HTTP/1.1 101", web.Raw("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\nSec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\n" +
+                    "Upgrade: WebSocket\r\nSec-WebSocket-Key1: 4 @1  46546xW%0l 1 5\r\nOrigin: http://example.com\r\n\r\nab\r\ncdef", 16));
+        }
+
+        [Fact]
         public void CaptchaTrustsRightAnswersDropsThreeMissesAndBansSpam()
         {
             Settings.ban_spambots = true;

@@ -599,6 +599,9 @@ namespace callisto
                         {
                             this.pending_keydata = true;
                             this.OldProto = true;
+                            // The eight key bytes follow the blank line; the next call takes them
+                            // whole, not as a line.
+                            break;
                         }
                         else
                             return true;

@@ -6,6 +6,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using ICallisto;
 using Xunit;
 
@@ -225,6 +226,19 @@ namespace callisto.tests
             using (WebClient web = new WebClient())
                 Assert.StartsWith("HTTP/1.1 101", web.Raw("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\nSec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\n" +
                     "Upgrade: WebSocket\r\nSec-WebSocket-Key1: 4 @1  46546xW%0l 1 5\r\nOrigin: http://example.com\r\n\r\nab\r\ncdef", 16));
+        }
+
+        [Fact]
+        public void QuickLinesAfterALullAreAFlood()
+        {
+            using (WebClient web = WebClient.Login("quick", Guid.NewGuid()))
+            {
+                Assert.NotNull(web.WaitFor("USERLIST_END:"));
+                Thread.Sleep(2100);
+                for (int i = 0; i < 5; i++) web.Send("PUBLIC:line " + i);
+                Assert.Null(web.WaitFor("NEVER"));
+                Assert.True(web.Closed);
+            }
         }
 
         [Fact]

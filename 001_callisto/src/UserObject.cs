@@ -371,7 +371,8 @@ namespace callisto
             if (this.recent_posts.Count == 5)
             {
                 this.recent_posts.RemoveAt(4);
-                return this.recent_posts.TrueForAll(str => str == this.recent_posts[0]);
+                if (this.recent_posts.TrueForAll(str => str == this.recent_posts[0]))
+                    return true;
             }
 
             if (time > (this.last_text_packet + 1))

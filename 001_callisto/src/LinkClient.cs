@@ -28,6 +28,10 @@ namespace callisto
         /// </summary>
         Queue<byte[]> data_out = new Queue<byte[]>();
         /// <summary>
+        /// Bytes of the head of data_out already sent, as a send may take only part of a packet.
+        /// </summary>
+        int data_out_sent = 0;
+        /// <summary>
         /// Complete incoming messages, already split out of data_in and with zip bundles unpacked.
         /// </summary>
         List<AresPacket> formatted_packets = new List<AresPacket>();
@@ -144,6 +148,7 @@ namespace callisto
 
             this.data_in.Clear();
             this.data_out.Clear();
+            this.data_out_sent = 0;
             this.formatted_packets.Clear();
             this.linked_users.Clear();
 
@@ -291,16 +296,21 @@ namespace callisto
 
         internal void DispatchOutbound()
         {
-            // Stops at the first send that throws, such as WouldBlock. The packet that failed
-            // stays at the head of the queue and is retried on the next call.
+            // Stops at the first send that throws, such as WouldBlock, or that takes only part of
+            // a packet. The rest of that packet stays at the head of the queue and goes first on
+            // the next call.
             while (this.data_out.Count > 0)
             {
                 try
                 {
                     byte[] d = this.data_out.Peek();
-                    this.socket.Send(d);
-                    // Dequeue happens only after Send has returned, so a packet is never dropped
-                    // without a send attempt.
+                    this.data_out_sent += this.socket.Send(d, this.data_out_sent, d.Length - this.data_out_sent, SocketFlags.None);
+                    if (this.data_out_sent < d.Length)
+                        return;
+
+                    this.data_out_sent = 0;
+                    // Dequeue happens only once the whole packet has been sent, so no part of a
+                    // packet is dropped.
                     CallistoPluginStats.data_sent += (UInt64)(this.data_out.Dequeue().Length);
                 }
                 catch

@@ -65,6 +65,10 @@ namespace callisto
         /// </summary>
         Queue<byte[]> data_out = new Queue<byte[]>();
         /// <summary>
+        /// Bytes of the head of data_out already sent, as a send may take only part of a packet.
+        /// </summary>
+        int data_out_sent = 0;
+        /// <summary>
         /// Complete incoming messages, split out of data_in and with zip bundles unpacked.
         /// </summary>
         List<AresPacket> formatted_packets = new List<AresPacket>();
@@ -135,9 +139,9 @@ namespace callisto
         public void DispatchOutbound()
         {
             // A client that supports compression gets whatever is queued as one ClientCompressed
-            // bundle; if the bundle cannot be built, or its payload overflows the frame's u16
-            // length, the packets go out one by one.
-            if (this.supports_compression && this.data_out.Count > 1)
+            // bundle, unless part of the head has already gone out; if the bundle cannot be built,
+            // or its payload overflows the frame's u16 length, the packets go out one by one.
+            if (this.supports_compression && this.data_out.Count > 1 && this.data_out_sent == 0)
             {
                 byte[] bundle = ChatPacketHelpers.ClientCompressed(this.data_out.SelectMany(x => x).ToArray());
 
@@ -148,13 +152,18 @@ namespace callisto
                 }
             }
 
-            // Stops at the first send that throws, such as WouldBlock; that packet is retried on
-            // the next call.
+            // Stops at the first send that throws, such as WouldBlock, or that takes only part of
+            // a packet; the rest of that packet goes first on the next call.
             while (this.data_out.Count > 0)
             {
                 try
                 {
-                    this.socket.Send(this.data_out.Peek());
+                    byte[] d = this.data_out.Peek();
+                    this.data_out_sent += this.socket.Send(d, this.data_out_sent, d.Length - this.data_out_sent, SocketFlags.None);
+                    if (this.data_out_sent < d.Length)
+                        return;
+
+                    this.data_out_sent = 0;
                     CallistoPluginStats.data_sent += (UInt64)(this.data_out.Dequeue().Length);
                 }
                 catch

@@ -621,7 +621,13 @@ namespace callisto
             {
                 try
                 {
-                    this.Socket.Send(this.bytes_out[0]);
+                    int sent = this.Socket.Send(this.bytes_out[0]);
+                    // A send may take only part of a packet; the rest goes first on the next call.
+                    if (sent < this.bytes_out[0].Length)
+                    {
+                        this.bytes_out[0] = this.bytes_out[0].Skip(sent).ToArray();
+                        return;
+                    }
                     this.bytes_out.RemoveAt(0);
                 }
                 catch

@@ -42,18 +42,22 @@ namespace callisto
 
         public static void AddNonTorProxy(UserObject userobj)
         {
-            if (!items.Contains(userobj.external_ip))
+            // The list is shared with the update's thread, so each use of it takes its lock.
+            lock (items)
             {
-                items.Add(userobj.external_ip);
-
-                List<byte> data = new List<byte>();
-                foreach (IPAddress a in items) data.AddRange(a.GetAddressBytes());
-
-                try
+                if (!items.Contains(userobj.external_ip))
                 {
-                    File.WriteAllBytes(Settings.Path + "proxy", data.ToArray());
+                    items.Add(userobj.external_ip);
+
+                    List<byte> data = new List<byte>();
+                    foreach (IPAddress a in items) data.AddRange(a.GetAddressBytes());
+
+                    try
+                    {
+                        File.WriteAllBytes(Settings.Path + "proxy", data.ToArray());
+                    }
+                    catch { }
                 }
-                catch { }
             }
         }
 
@@ -65,12 +69,14 @@ namespace callisto
                 if (ip.StartsWith(hsip))
                     return true;
 
-            return items.Contains(userobj.ExternalIP);
+            lock (items)
+                return items.Contains(userobj.ExternalIP);
         
         }
 
         private static void Worker()
         {
+            System.Net.WebResponse response = null;
             try
             {
                 // Create the web request.
@@ -79,7 +85,7 @@ namespace callisto
                 request.Timeout = 10000;
 
                 // Get response 
-                System.Net.WebResponse response = request.GetResponse();
+                response = request.GetResponse();
 
                 Stream stream = response.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
@@ -96,8 +102,9 @@ namespace callisto
                         s = s.Trim();
                         IPAddress ip;
                         if (IPAddress.TryParse(s, out ip))
-                            if (!items.Contains(ip))
-                                items.Add(ip);
+                            lock (items)
+                                if (!items.Contains(ip))
+                                    items.Add(ip);
                     }
                 }
 
@@ -108,11 +115,16 @@ namespace callisto
 
                 // Save the proxy list
                 List<byte> data = new List<byte>();
-                foreach (IPAddress ip in items) data.AddRange(ip.GetAddressBytes());
-                File.WriteAllBytes(Settings.Path + "proxy", data.ToArray());
+                lock (items)
+                {
+                    foreach (IPAddress ip in items) data.AddRange(ip.GetAddressBytes());
+                    File.WriteAllBytes(Settings.Path + "proxy", data.ToArray());
+                }
 
             }
             catch { }
+            // A read that throws partway still closes the response and its stream.
+            finally { if (response != null) response.Close(); }
         }
     }
 

@@ -425,7 +425,7 @@ namespace callisto
             builder.AppendLine("            }");
             builder.AppendLine("        }");
             builder.AppendLine("");
-            builder.AppendLine("        if (downloads[__index].main)");
+            builder.AppendLine("        if (__index > -1 && downloads[__index].main)");
             builder.AppendLine("        {");
             builder.AppendLine("            if (downloads[__index].includes.length == 0)");
             builder.AppendLine("            {");

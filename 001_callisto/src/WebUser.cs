@@ -599,6 +599,9 @@ namespace callisto
                         {
                             this.pending_keydata = true;
                             this.OldProto = true;
+                            // The eight key bytes follow the blank line; the next call takes them
+                            // whole, not as a line.
+                            break;
                         }
                         else
                             return true;
@@ -618,7 +621,13 @@ namespace callisto
             {
                 try
                 {
-                    this.Socket.Send(this.bytes_out[0]);
+                    int sent = this.Socket.Send(this.bytes_out[0]);
+                    // A send may take only part of a packet; the rest goes first on the next call.
+                    if (sent < this.bytes_out[0].Length)
+                    {
+                        this.bytes_out[0] = this.bytes_out[0].Skip(sent).ToArray();
+                        return;
+                    }
                     this.bytes_out.RemoveAt(0);
                 }
                 catch
@@ -712,7 +721,8 @@ namespace callisto
             if (this.recent_posts.Count == 5)
             {
                 this.recent_posts.RemoveAt(4);
-                return this.recent_posts.TrueForAll(str => str == this.recent_posts[0]);
+                if (this.recent_posts.TrueForAll(str => str == this.recent_posts[0]))
+                    return true;
             }
 
             if (time > (this.last_text_packet + 1))

@@ -54,7 +54,7 @@ namespace callisto
         { 
             get 
             {
-                return (IBan)items.Find(x => x.banned); 
+                return items.Find(x => x.banned); 
             } 
         }
         /// <summary>
@@ -70,7 +70,7 @@ namespace callisto
                 i = indx + 1;
                 for (; i < items.Count; i++)
                 {
-                    if (items[i].banned) return (IBan)items[i];
+                    if (items[i].banned) return items[i];
                 }
             }
             return null;

@@ -42,7 +42,7 @@ namespace callisto
             int x, y;
             int cell = array_position + 1;
 
-            y = (int)Math.Floor((decimal)cell / (decimal)7);
+            y = (int)Math.Floor((decimal)cell / 7);
 
             x = cell - (y * 7);
 

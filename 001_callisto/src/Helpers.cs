@@ -171,8 +171,8 @@ namespace callisto
                 if (packet_data.Count >= (pack.Size + 3))
                 {
                     packet_data.RemoveRange(0, 3);
-                    pack.Packet = packet_data.GetRange(0, (int)pack.Size).ToArray();
-                    packet_data.RemoveRange(0, (int)pack.Size);
+                    pack.Packet = packet_data.GetRange(0, pack.Size).ToArray();
+                    packet_data.RemoveRange(0, pack.Size);
                     packets.Add(pack);
                 }
                 else

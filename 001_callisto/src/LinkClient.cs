@@ -160,7 +160,7 @@ namespace callisto
                 // On a non-blocking socket the connect normally throws WouldBlock while it is
                 // still in progress, so the exception is ignored. ClientConnected detects when the
                 // connect has finished.
-                this.socket.Connect(new IPEndPoint(c.external_ip, (int)c.port));
+                this.socket.Connect(new IPEndPoint(c.external_ip, c.port));
             }
             catch
             {

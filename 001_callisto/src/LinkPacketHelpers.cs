@@ -24,8 +24,8 @@ namespace callisto
         {
             AresPacketWriter writer = new AresPacketWriter();
             // The count is written as 16 bits, so only values up to 65535 fit.
-            writer.WriteInt16((ushort) UserPool.UserCountForLinking); //count of users on server
-            writer.WriteInt16((ushort)3048);                    //Link version
+            writer.WriteInt16(UserPool.UserCountForLinking);    //count of users on server
+            writer.WriteInt16(3048);                            //Link version
             writer.WriteInt16((ushort)Settings.ServerPort);     //Server's port for accepting incoming connections
             writer.WriteString(Settings.ServerName);            //Servername
             return writer.ToAresPacket(ProtoMessage.RequestLinkAck);
@@ -33,8 +33,8 @@ namespace callisto
         public static byte[] RequestLinkPacket()
         {
             AresPacketWriter writer = new AresPacketWriter();
-            writer.WriteInt16((ushort) UserPool.UserCountForLinking); //count of users on server
-            writer.WriteInt16((ushort)3048);                    //Link version
+            writer.WriteInt16(UserPool.UserCountForLinking);    //count of users on server
+            writer.WriteInt16(3048);                            //Link version
             writer.WriteInt16((ushort)Settings.ServerPort);     //Server's port for accepting incoming connections
             writer.WriteString(Settings.ServerName);            //Servername
             // Only the request carries this string, and it is the last field.

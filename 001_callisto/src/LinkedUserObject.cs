@@ -187,7 +187,7 @@ namespace callisto
                 else if (index + 1 >= CallistoServer.Linker.linked_users.Count)
                     return null;
 
-                return CallistoServer.Linker.linked_users[index + 1] as ICallisto.IUser;
+                return CallistoServer.Linker.linked_users[index + 1];
             }
         }
 

@@ -632,7 +632,7 @@ namespace callisto
             {
                 List<IPEndPoint> list = new List<IPEndPoint>();
 
-                UdpServerPool.Pool.ForEach(x => list.Add(new IPEndPoint(x.ip, (int)x.port)));
+                UdpServerPool.Pool.ForEach(x => list.Add(new IPEndPoint(x.ip, x.port)));
 
                 return list.ToArray();
             }

@@ -257,7 +257,7 @@ namespace callisto
                 if (user.Connected)
                     if (user.logged_in)
                         if (user.vroom == userobj.vroom)
-                            if (!user.cloaked || (int)userobj.level >= (int)user.level)
+                            if (!user.cloaked || userobj.level >= user.level)
                                 userobj.SendPacket(ChatPacketHelpers.UserListItem(user));
 
             // send linked userlist

@@ -221,14 +221,14 @@ namespace callisto
                 byte[] data = Encoding.UTF8.GetBytes(str);
                 List<byte> packet = new List<byte>();
                 // FIN bit plus text opcode, so each message is one complete text frame.
-                packet.Add((byte)0x81);
+                packet.Add(0x81);
                 // Payloads up to 125 bytes fit in the length byte; longer ones use marker 126 with
                 // a 16-bit length, or 127 with a 64-bit length.
                 if (data.Length > 125)
                 {
                     if (data.Length < ushort.MaxValue)
                     {
-                        packet.Add((byte)126);
+                        packet.Add(126);
                         byte[] len = BitConverter.GetBytes((ushort)data.Length);
                         // BitConverter gives little-endian bytes on x86 hosts and the frame needs
                         // big-endian. E.g. a 300-byte payload gets length bytes 0x01, 0x2C.

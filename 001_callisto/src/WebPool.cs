@@ -94,7 +94,7 @@ namespace callisto
                 if (user.Connected)
                     if (user.logged_in)
                         if (user.vroom == userobj.Vroom)
-                            if (!user.cloaked || (int)userobj.Level >= (int)user.level)
+                            if (!user.cloaked || userobj.Level >= user.level)
                                 userobj.QueuePacket(WebPackets.UserlistItemTo(userobj, user.name, user.level));
 
             if (CallistoServer.Linker.IsLinking && userobj.Vroom == 0)

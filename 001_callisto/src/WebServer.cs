@@ -253,7 +253,7 @@ namespace callisto
                         {
                             CallistoPluginStats.join_count++;
                             if (UserPool.UserCount > CallistoPluginStats.peak_user_count)
-                                CallistoPluginStats.peak_user_count = (uint)UserPool.UserCount;
+                                CallistoPluginStats.peak_user_count = UserPool.UserCount;
 
                             // When a user of the same name is already present through the link,
                             // joining vroom 0 hides the linked copy and sends an update instead of

@@ -641,7 +641,7 @@ namespace callisto
         {
             if (this.DataHeap.Count >= 2)
             {
-                int iNext = this.DataHeap.IndexOf((byte)0xFF);
+                int iNext = this.DataHeap.IndexOf(0xFF);
                 if (iNext > 0)
                 {
                     byte[] buffer = this.DataHeap.GetRange(1, iNext - 1).ToArray();

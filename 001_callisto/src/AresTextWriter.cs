@@ -209,15 +209,13 @@ namespace callisto
 
         private int GetRGB(Color color)
         {
-            int RGB;
             int r = color.R;
             int g = color.G;
             int b = color.B;
             if (r > 255) r = 255;
             if (g > 255) g = 255;
             if (b > 255) b = 255;
-            RGB = b * 0x10000 + g * 0x100 + r;
-            return RGB;
+            return b * 0x10000 + g * 0x100 + r;
         }
 
         private Color GetColorFromCode(int code)

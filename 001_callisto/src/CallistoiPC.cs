@@ -56,7 +56,7 @@ namespace callisto
             {
                 // Both addresses use ServerIP and the topic is left empty, so the link carries
                 // only name, address and port.
-                string hashlink = HashlinkHelpers.EncodeHashlink(new ChannelObject()
+                return HashlinkHelpers.EncodeHashlink(new ChannelObject()
                     {
                         external_ip = Settings.ServerIP,
                         local_ip = Settings.ServerIP,
@@ -64,7 +64,6 @@ namespace callisto
                         port = (ushort)Settings.ServerPort,
                         topic = string.Empty,
                     });
-                return hashlink;
             }
         }
 

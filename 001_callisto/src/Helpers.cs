@@ -156,9 +156,7 @@ namespace callisto
         /// <returns></returns>
         public static AresPacket[] GetPacketsFromZip(byte[] data)
         {
-            byte[] rawBytes = Zip.Decompress(data);
-
-            List<byte> packet_data = new List<byte>(rawBytes);
+            List<byte> packet_data = new List<byte>(Zip.Decompress(data));
             List<AresPacket> packets = new List<AresPacket>();
 
             while (packet_data.Count >= 3)

@@ -400,8 +400,7 @@ namespace callisto
                     {
                         try
                         {
-                            AresPacket[] a = Helpers.GetPacketsFromZip(ar.Packet);
-                            this.formatted_packets.AddRange(a);
+                            this.formatted_packets.AddRange(Helpers.GetPacketsFromZip(ar.Packet));
                         }
                         catch
                         {

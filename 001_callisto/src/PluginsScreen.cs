@@ -75,12 +75,11 @@ namespace callisto
                     if (!bool.TryParse(root.SelectSingleNode("/plugin/gui").InnerText, out gui))
                         gui = false;
 
-                    string path = dir;
                     // The folder name becomes plugin_name. It is the key used in every later
                     // lookup and in plugins.xml.
-                    string direct = new DirectoryInfo(path).Name;
+                    string direct = new DirectoryInfo(dir).Name;
 
-                    PluginListboxItem item = new PluginListboxItem(desc, auth, vers, path, direct, gui);
+                    PluginListboxItem item = new PluginListboxItem(desc, auth, vers, dir, direct, gui);
 
                     if (available_list.Find(x => x.plugin_name == item.plugin_name) == null)
                     {

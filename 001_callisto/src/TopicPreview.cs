@@ -68,7 +68,7 @@ namespace callisto
                 AresTextWriterArgs args = new AresTextWriterArgs(e.Graphics, rect, new System.Drawing.Font("Verdana", 9.75f, FontStyle.Regular, GraphicsUnit.Point, 0), 16, Color.Black, Color.LightGoldenrodYellow, true, 0, 0, true, true);
 
                 String text_out = " " + Helpers.FormatAresColorCodes(TopicText);
-                int text_width = ares.PaintText(args, text_out);
+                ares.PaintText(args, text_out);
                 args.Font.Dispose();
             }
         }

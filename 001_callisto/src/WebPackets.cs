@@ -302,9 +302,7 @@ namespace callisto
 
                 response_str += "\r\n";
 
-                byte[] Response = Encoding.Default.GetBytes(response_str);
-
-                return Response;
+                return Encoding.Default.GetBytes(response_str);
 
                 #endregion
             }

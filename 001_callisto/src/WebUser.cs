@@ -180,8 +180,7 @@ namespace callisto
         {
             get
             {
-                WebUser[] arr = WebPool.Pool;
-                foreach (WebUser u in arr)
+                foreach (WebUser u in WebPool.Pool)
                     if (u.InUse)
                         if (u.LoggedIn)
                             if (u.Id > this.Id)

@@ -197,9 +197,9 @@ namespace callisto
                 SetBkColor(hdc,GetRGB(backcolor));                          
 
             //Encoding unicode is required so we can have asian charsets.
-            int whatever = 0;
-            Rectangle n = e.Bounds;
-            ExtTextOutW(hdc, pos, e.Bounds.Top + e.OffsetY, 0, ref n, Encoding.Unicode.GetBytes(text), text.Length, ref whatever);
+            int dx = 0;
+            Rectangle rect = e.Bounds;
+            ExtTextOutW(hdc, pos, e.Bounds.Top + e.OffsetY, 0, ref rect, Encoding.Unicode.GetBytes(text), text.Length, ref dx);
             SelectObject(hdc, old);
             DeleteObject(hfont);
             e.Graphics.ReleaseHdc(hdc);

@@ -89,7 +89,7 @@ namespace callisto
 
             wserver = new WebServer(Helpers.UnixTime);
 
-            uint sum_hour = Helpers.UnixTime;
+            uint typer_timer = Helpers.UnixTime;
             uint clock = Helpers.UnixTime;
             uint proxy_timer = Helpers.UnixTime-(6 * 3600);
             uint captcha_timer = Helpers.UnixTime;
@@ -100,9 +100,9 @@ namespace callisto
 
                 uint unix_time = Helpers.UnixTime;
 
-                if (sum_hour + 60 < unix_time)
+                if (typer_timer + 60 < unix_time)
                 {
-                    sum_hour = unix_time;
+                    typer_timer = unix_time;
                     Helpers.last_typer.Clear();
                 }
 

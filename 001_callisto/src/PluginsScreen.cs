@@ -77,9 +77,9 @@ namespace callisto
 
                     // The folder name becomes plugin_name. It is the key used in every later
                     // lookup and in plugins.xml.
-                    string direct = new DirectoryInfo(dir).Name;
+                    string folder_name = new DirectoryInfo(dir).Name;
 
-                    PluginListboxItem item = new PluginListboxItem(desc, auth, vers, dir, direct, gui);
+                    PluginListboxItem item = new PluginListboxItem(desc, auth, vers, dir, folder_name, gui);
 
                     if (available_list.Find(x => x.plugin_name == item.plugin_name) == null)
                     {

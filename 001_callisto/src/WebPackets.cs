@@ -320,15 +320,15 @@ namespace callisto
             // A key with no spaces throws DivideByZeroException; one with no digits throws
             // FormatException from long.Parse.
             int i = (int)(x / key1.Count(c => c == ' '));
-            byte[] octetKey1 = BitConverter.GetBytes(i);
-            Array.Reverse(octetKey1);
-            temp.AddRange(octetKey1);
+            byte[] octetKey = BitConverter.GetBytes(i);
+            Array.Reverse(octetKey);
+            temp.AddRange(octetKey);
 
             x = long.Parse(new string((key2.Where(c => char.IsNumber(c)).ToArray())));
             i = (int)(x / key2.Count(c => c == ' '));
-            octetKey1 = BitConverter.GetBytes(i);
-            Array.Reverse(octetKey1);
-            temp.AddRange(octetKey1);
+            octetKey = BitConverter.GetBytes(i);
+            Array.Reverse(octetKey);
+            temp.AddRange(octetKey);
 
             temp.AddRange(cookie);
 

@@ -258,12 +258,12 @@ namespace callisto
                             // When a user of the same name is already present through the link,
                             // joining vroom 0 hides the linked copy and sends an update instead of
                             // a fresh join, so other users do not see the name twice.
-                            var user_ = (CallistoServer.Linker.IsLinking) ?
+                            var linked = (CallistoServer.Linker.IsLinking) ?
                                 CallistoServer.Linker.linked_users.Find(u => u.name == userobj.Name) : null;
 
-                            if (user_ != null && userobj.Vroom == 0)
+                            if (linked != null && userobj.Vroom == 0)
                             {
-                                user_.visible = false;
+                                linked.visible = false;
                                 UserPool.BroadcastToVroom(userobj.Vroom, WebPackets.AresUpdateUser(userobj));
                                 WebPool.BroadcastAresUpdate(userobj);
                             }

@@ -53,12 +53,12 @@ namespace CallistoScript
         /// </summary>
         public void DoCallback(string function_name, IntPtr obj, object args)
         {
-            int[] ret = new int[1];
+            int[] argv = new int[1];
             IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
 
-            ret[0] = JSConvert.ToJSVal(scope, args);
+            argv[0] = JSConvert.ToJSVal(scope, args);
 
-            JS.JS_CallFunctionName(scope.Context, obj, function_name, 1, ret, buffer);
+            JS.JS_CallFunctionName(scope.Context, obj, function_name, 1, argv, buffer);
             JS.JS_GC(scope.Context);
 
             System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);

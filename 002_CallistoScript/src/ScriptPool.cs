@@ -247,7 +247,7 @@ namespace CallistoScript
                 double time = UnixTime;
 
                 //check timer that are time out and change context to specified script
-                Timers.FindAll(x => x.StartTime + (double)x.Timeout <= time).ForEach(x =>
+                Timers.FindAll(x => x.StartTime + x.Timeout <= time).ForEach(x =>
                     {
                         Script script = ScriptPool.Pool.Find(y => y.Name == x.Script);
                         // A timer whose script is gone is skipped, but it is still removed below.
@@ -267,7 +267,7 @@ namespace CallistoScript
                 );
 
                 //remove those that has timed out
-                Timers.RemoveAll(x => x.StartTime + (double)x.Timeout <= time);
+                Timers.RemoveAll(x => x.StartTime + x.Timeout <= time);
             }
         }
 

@@ -44,7 +44,7 @@ namespace CallistoScript.Statics
         public static void save(object arg1, object arg2)
         {
             // The two-argument form uses the script name as the file name as well.
-            if (arg1 is string && arg2 is string) save((object)arg1, (object)arg1, (object)arg2);
+            if (arg1 is string && arg2 is string) save(arg1, arg1, arg2);
         }
 
         public static bool save(object arg1, object arg2, object arg3)

@@ -68,17 +68,15 @@ namespace CallistoScript
 
         public static void AddUsersToScript(Script s)
         {
-            CallistoUser x;
             // Used when a script starts, so it sees users that joined before it was loaded.
-            Local.ForEach(y => {x = y; s.Scope.CreateObject(x);});
-            Linked.ForEach(y => {x = y; s.Scope.CreateObject(x);});
+            Local.ForEach(x => s.Scope.CreateObject(x));
+            Linked.ForEach(x => s.Scope.CreateObject(x));
         }
 
         public static void RemoveUsersFromScript(Script s)
         {
-            CallistoUser x;
-            Local.ForEach(y => { x = y; s.Scope.DestroyObject(x); });
-            Linked.ForEach(y => { x = y; s.Scope.DestroyObject(x); });
+            Local.ForEach(x => s.Scope.DestroyObject(x));
+            Linked.ForEach(x => s.Scope.DestroyObject(x));
         }
 
         public static CallistoUser GetJSUser(IUser userobj)

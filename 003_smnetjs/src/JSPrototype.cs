@@ -8,7 +8,7 @@ namespace smnetjs
     {
         private Type type;
         private String name;
-        private String aname;
+        private String accessName;
         private bool indexed;
         private JSRuntime runtime;
         private JSNative constructor;
@@ -22,7 +22,7 @@ namespace smnetjs
 
         public Type Type { get { return type; } }
         public String Name { get { return name; } }
-        public String AccessName { get { return aname; } }
+        public String AccessName { get { return accessName; } }
         internal bool Indexed { get { return indexed; } }
 
         public JSPrototype(JSRuntime runtime, Type type)
@@ -67,14 +67,14 @@ namespace smnetjs
         public void Reflect()
         {
             name = type.Name;
-            aname = type.Name;
+            accessName = type.Name;
             JSEmbedded[] attrs = (JSEmbedded[]) type.GetCustomAttributes(typeof(JSEmbedded), false);
             if (attrs.Length > 0)
             {
                 name = !String.IsNullOrEmpty(attrs[0].Name) ? attrs[0].Name : name;
                 // When AccessibleName is empty, the access name falls back to the display name,
                 // which may itself come from the attribute.
-                aname = !String.IsNullOrEmpty(attrs[0].AccessibleName) ? attrs[0].AccessibleName : name;
+                accessName = !String.IsNullOrEmpty(attrs[0].AccessibleName) ? attrs[0].AccessibleName : name;
                 indexed = attrs[0].Indexed;
             }
             if (!type.IsStatic())
@@ -125,8 +125,8 @@ namespace smnetjs
             MemberInfo[] members = type.GetMembers(flags);
             foreach (MemberInfo member in members)
             {
-                JSIgnore[] attrs1 = (JSIgnore[]) member.GetCustomAttributes(typeof(JSIgnore), false);
-                if (attrs1.Length > 0)
+                JSIgnore[] ignored = (JSIgnore[]) member.GetCustomAttributes(typeof(JSIgnore), false);
+                if (ignored.Length > 0)
                 {
 
                 }
@@ -138,25 +138,25 @@ namespace smnetjs
                     String name = info.Name;
                     // Properties are permanent and enumerable by default. A JSProperty attribute
                     // with Enumerate off clears only the enumerate bit.
-                    byte flags1 = (byte) (JS.JSPROP_ENUMERATE | JS.JSPROP_PERMANENT);
+                    byte propFlags = (byte) (JS.JSPROP_ENUMERATE | JS.JSPROP_PERMANENT);
                     JSProperty[] attrs = (JSProperty[]) info.GetCustomAttributes(typeof(JSProperty), false);
                     if (attrs.Length > 0)
                     {
                         if (!attrs[0].Enumerate)
-                            flags1 ^= (byte) JS.JSPROP_ENUMERATE;
+                            propFlags ^= (byte) JS.JSPROP_ENUMERATE;
                         if (!String.IsNullOrEmpty(attrs[0].Name))
                             name = attrs[0].Name;
                     }
                     JSPropertyOp get = Guard(GetPropertyCallback(member, _static));
                     JSPropertyOp set = Guard(SetPropertyCallback(member, _static));
                     if (type.IsStatic())
-                        props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
+                        props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, propFlags, get, set));
                     else
                     {
                         if (!_static)
-                            props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
+                            props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, propFlags, get, set));
                         else
-                            sprops.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
+                            sprops.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, propFlags, get, set));
                     }
                 }
                 else if (member is PropertyInfo)
@@ -165,19 +165,19 @@ namespace smnetjs
                     if (!runtime.Embed(info.PropertyType))
                         continue;
                     String name = info.Name;
-                    byte flags1 = (byte) (JS.JSPROP_ENUMERATE | JS.JSPROP_PERMANENT);
+                    byte propFlags = (byte) (JS.JSPROP_ENUMERATE | JS.JSPROP_PERMANENT);
                     JSProperty[] attrs = (JSProperty[]) info.GetCustomAttributes(typeof(JSProperty), false);
                     if (attrs.Length > 0)
                     {
                         if (!attrs[0].Enumerate)
-                            flags1 ^= (byte) JS.JSPROP_ENUMERATE;
+                            propFlags ^= (byte) JS.JSPROP_ENUMERATE;
                         if (!String.IsNullOrEmpty(attrs[0].Name))
                             name = attrs[0].Name;
                     }
                     JSPropertyOp get = Guard(GetPropertyCallback(member, _static));
                     JSPropertyOp set = Guard(SetPropertyCallback(member, _static));
                     if (type.IsStatic())
-                        props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
+                        props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, propFlags, get, set));
                     else
                     {
                         if (!_static)
@@ -192,10 +192,10 @@ namespace smnetjs
                                 setindex = Guard(SetIndexPropertyCallback(info));
                             }
                             else
-                                props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
+                                props.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, propFlags, get, set));
                         }
                         else
-                            sprops.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, flags1, get, set));
+                            sprops.Add(new JS.JSPropertySpec(name, (sbyte) props.Count, propFlags, get, set));
                     }
                 }
             }
@@ -227,8 +227,8 @@ namespace smnetjs
             Dictionary<String, List<MethodInfo>> overloaded = new Dictionary<String, List<MethodInfo>>();
             foreach (MethodInfo method in methods)
             {
-                JSIgnore[] attrs1 = (JSIgnore[]) method.GetCustomAttributes(typeof(JSIgnore), false);
-                if (attrs1.Length > 0)
+                JSIgnore[] ignored = (JSIgnore[]) method.GetCustomAttributes(typeof(JSIgnore), false);
+                if (ignored.Length > 0)
                     continue;
                 if (IsValidMethod(method))
                 {
@@ -252,9 +252,9 @@ namespace smnetjs
                         continue;
                     if (!overloaded.ContainsKey(name))
                     {
-                        List<MethodInfo> methods1 = new List<MethodInfo>();
-                        methods1.Add(method);
-                        overloaded[name] = methods1;
+                        List<MethodInfo> group = new List<MethodInfo>();
+                        group.Add(method);
+                        overloaded[name] = group;
                     }
                     else
                         overloaded[name].Add(method);
@@ -267,7 +267,7 @@ namespace smnetjs
                 // removes readonly, and Enumerate off removes enumerate. The loop runs over every
                 // overload, so an overload with the attribute can change the flags of the whole
                 // group.
-                ushort flags1 = (ushort) (JS.JSPROP_ENUMERATE | JS.JSPROP_READONLY | JS.JSPROP_PERMANENT);
+                ushort funcFlags = (ushort) (JS.JSPROP_ENUMERATE | JS.JSPROP_READONLY | JS.JSPROP_PERMANENT);
                 foreach (MethodInfo method in overload.Value)
                 {
                     MethodInfo method1 = method;
@@ -275,14 +275,14 @@ namespace smnetjs
                     if (attrs.Length > 0)
                     {
                         if (attrs[0].Overridable && !attrs[0].Enumerate)
-                            flags1 = (ushort) JS.JSPROP_PERMANENT;
+                            funcFlags = (ushort) JS.JSPROP_PERMANENT;
                         else if (attrs[0].Overridable && attrs[0].Enumerate)
-                            flags1 = (ushort) (JS.JSPROP_ENUMERATE | JS.JSPROP_PERMANENT);
+                            funcFlags = (ushort) (JS.JSPROP_ENUMERATE | JS.JSPROP_PERMANENT);
                         else if (!attrs[0].Enumerate)
-                            flags1 = (ushort) (JS.JSPROP_READONLY | JS.JSPROP_PERMANENT);
+                            funcFlags = (ushort) (JS.JSPROP_READONLY | JS.JSPROP_PERMANENT);
                     }
                 }
-                JS.JSFunctionSpec function = new JS.JSFunctionSpec(overload.Key, Guard(FunctionCallback(overload.Value)), 0, flags1, 0u);
+                JS.JSFunctionSpec function = new JS.JSFunctionSpec(overload.Key, Guard(FunctionCallback(overload.Value)), 0, funcFlags, 0u);
                 if (_static)
                 {
                     if (!type.IsStatic())
@@ -394,8 +394,8 @@ namespace smnetjs
                             Type rtype = o.GetType();
                             // Lookup is by the exact runtime type of the constructed object. The
                             // owning entry must already be in script.Objects.
-                            JSObject info1 = script.Objects.Find((JSObject s)=>s.EmbeddedType == rtype);
-                            info1.Instances.Add(obj, o);
+                            JSObject jsobj = script.Objects.Find((JSObject s)=>s.EmbeddedType == rtype);
+                            jsobj.Instances.Add(obj, o);
                             System.Runtime.InteropServices.Marshal.
                                 WriteInt32(rval, (int) JS.OBJECT_TO_JSVAL(obj));
                             return true;
@@ -441,11 +441,11 @@ namespace smnetjs
                                 // Instance methods run on the first non-null managed instance
                                 // registered for this native object. If none is found, o stays
                                 // null and the script receives the conversion of null.
-                                foreach (JSObject info1 in script.Objects)
+                                foreach (JSObject jsobj in script.Objects)
                                 {
-                                    if (info1.Instances.ContainsKey(obj))
+                                    if (jsobj.Instances.ContainsKey(obj))
                                     {
-                                        Object instance = info1.Instances[obj];
+                                        Object instance = jsobj.Instances[obj];
                                         if (instance == null)
                                             continue;
                                         o = method.Invoke(instance, args);
@@ -482,11 +482,11 @@ namespace smnetjs
                                 o = info.GetValue(null);
                             else
                             {
-                                foreach (JSObject info1 in script.Objects)
+                                foreach (JSObject jsobj in script.Objects)
                                 {
-                                    if (info1.Instances.ContainsKey(obj))
+                                    if (jsobj.Instances.ContainsKey(obj))
                                     {
-                                        Object instance = info1.Instances[obj];
+                                        Object instance = jsobj.Instances[obj];
                                         if (instance == null)
                                             continue;
                                         o = info.GetValue(instance);
@@ -503,11 +503,11 @@ namespace smnetjs
                                 o = info.GetValue(null, null);
                             else
                             {
-                                foreach (JSObject info1 in script.Objects)
+                                foreach (JSObject jsobj in script.Objects)
                                 {
-                                    if (info1.Instances.ContainsKey(obj))
+                                    if (jsobj.Instances.ContainsKey(obj))
                                     {
-                                        Object instance = info1.Instances[obj];
+                                        Object instance = jsobj.Instances[obj];
                                         if (instance == null)
                                             continue;
                                         o = info.GetValue(instance, null);
@@ -543,11 +543,11 @@ namespace smnetjs
                                 info.SetValue(null, o);
                             else
                             {
-                                foreach (JSObject info1 in script.Objects)
+                                foreach (JSObject jsobj in script.Objects)
                                 {
-                                    if (info1.Instances.ContainsKey(obj))
+                                    if (jsobj.Instances.ContainsKey(obj))
                                     {
-                                        Object instance = info1.Instances[obj];
+                                        Object instance = jsobj.Instances[obj];
                                         if (instance == null)
                                             continue;
                                         info.SetValue(instance, o);
@@ -567,11 +567,11 @@ namespace smnetjs
                                 info.SetValue(null, o, null);
                             else
                             {
-                                foreach (JSObject info1 in script.Objects)
+                                foreach (JSObject jsobj in script.Objects)
                                 {
-                                    if (info1.Instances.ContainsKey(obj))
+                                    if (jsobj.Instances.ContainsKey(obj))
                                     {
-                                        Object instance = info1.Instances[obj];
+                                        Object instance = jsobj.Instances[obj];
                                         if (instance == null)
                                             continue;
                                         info.SetValue(instance, o, null);
@@ -605,11 +605,11 @@ namespace smnetjs
                             if (!indexer.CanRead ||
                                 !JSConvert.ChangeType(script, ref vid, args[0].ParameterType))
                                 return false;
-                            foreach (JSObject info1 in script.Objects)
+                            foreach (JSObject jsobj in script.Objects)
                             {
-                                if (info1.Instances.ContainsKey(obj))
+                                if (jsobj.Instances.ContainsKey(obj))
                                 {
-                                    Object instance = info1.Instances[obj];
+                                    Object instance = jsobj.Instances[obj];
                                     if (instance == null)
                                         continue;
                                     o = indexer.GetValue(instance, new object[] {vid});
@@ -640,11 +640,11 @@ namespace smnetjs
                                 !JSConvert.ChangeType(script, ref vid, indexer.GetIndexParameters()[0].ParameterType) ||
                                 !JSConvert.ChangeType(script, ref o, indexer.PropertyType))
                                 return false;
-                            foreach (JSObject info1 in script.Objects)
+                            foreach (JSObject jsobj in script.Objects)
                             {
-                                if (info1.Instances.ContainsKey(obj))
+                                if (jsobj.Instances.ContainsKey(obj))
                                 {
-                                    Object instance = info1.Instances[obj];
+                                    Object instance = jsobj.Instances[obj];
                                     if (instance == null)
                                         continue;
                                     indexer.SetValue(instance, o, new object[] {vid});
@@ -749,18 +749,18 @@ namespace smnetjs
         /// cannot take these script values. When the JSMethod attribute asks for the script and/or
         /// the native object, those are passed first and each takes one parameter slot. The script
         /// arguments then fill the slots after them. For example, a method with Script set and
-        /// parameters (JSScript, int, string) expects exactly two script arguments: argx is 1, so 1
+        /// parameters (JSScript, int, string) expects exactly two script arguments: injected is 1, so 1
         /// + 2 must equal 3.
         /// </summary>
         private object[] ConvertParams(JSScript script, IntPtr obj, object[] argv, MemberInfo method, bool _explicit)
         {
             JSMethod[] attrs = (JSMethod[]) method.GetCustomAttributes(typeof(JSMethod), false);
-            int argx = 0;
-            int argy = 0;
+            int injected = 0;
+            int filled = 0;
             if (attrs.Length > 0)
             {
-                argx += attrs[0].Script ? 1 : 0;
-                argx += attrs[0].Object ? 1 : 0;
+                injected += attrs[0].Script ? 1 : 0;
+                injected += attrs[0].Object ? 1 : 0;
             }
             ParameterInfo[] 
             arglist = ((method is MethodInfo) ? ((MethodInfo) method).GetParameters() : ((ConstructorInfo) method).GetParameters());
@@ -769,7 +769,7 @@ namespace smnetjs
                 // Without a trailing params array, the count must match exactly. With one, the
                 // count check is skipped and the loop below collects the remaining values.
                 if (!arglist[arglist.Length - 1].IsParams() &&
-                    (argx + argv.Length) != arglist.Length)
+                    (injected + argv.Length) != arglist.Length)
                     return null;
             }
             else
@@ -778,18 +778,18 @@ namespace smnetjs
             if (attrs.Length > 0)
             {
                 if (attrs[0].Script)
-                    args[argy++] = script;
+                    args[filled++] = script;
                 if (attrs[0].Object)
-                    args[argy++] = obj;
+                    args[filled++] = obj;
             }
-            // The slots below argy already hold the injected script or object, so conversion
-            // starts after them. The index into the script values is shifted back by argy.
-            for (int i = argy; i < (argx + argv.Length); i++)
+            // The slots below filled already hold the injected script or object, so conversion
+            // starts after them. The index into the script values is shifted back by filled.
+            for (int i = filled; i < (injected + argv.Length); i++)
             {
                 object o;
                 if (!arglist[i].IsParams())
                 {
-                    o = argv[i - argy];
+                    o = argv[i - filled];
                     if (!ConvertParam(script, ref o, arglist[i].ParameterType, _explicit))
                         return null;
                     args[i] = o;
@@ -800,10 +800,10 @@ namespace smnetjs
                     // returns as soon as it is filled, because nothing can follow a params
                     // parameter.
                     Type type = arglist[i].ParameterType.GetElementType();
-                    Array list = Array.CreateInstance(type, argv.Length - (i - argy));
-                    for (int j = i; j < (argv.Length + argy); j++)
+                    Array list = Array.CreateInstance(type, argv.Length - (i - filled));
+                    for (int j = i; j < (argv.Length + filled); j++)
                     {
-                        o = argv[j - argy];
+                        o = argv[j - filled];
                         if (!ConvertParam(script, ref o, type, _explicit))
                             return null;
                         list.SetValue(o, j - i);

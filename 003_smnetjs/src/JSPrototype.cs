@@ -270,8 +270,7 @@ namespace smnetjs
                 ushort funcFlags = (ushort) (JS.JSPROP_ENUMERATE | JS.JSPROP_READONLY | JS.JSPROP_PERMANENT);
                 foreach (MethodInfo method in overload.Value)
                 {
-                    MethodInfo method1 = method;
-                    JSMethod[] attrs = (JSMethod[]) method1.GetCustomAttributes(typeof(JSMethod), false);
+                    JSMethod[] attrs = (JSMethod[]) method.GetCustomAttributes(typeof(JSMethod), false);
                     if (attrs.Length > 0)
                     {
                         if (attrs[0].Overridable && !attrs[0].Enumerate)
@@ -689,24 +688,22 @@ namespace smnetjs
             object[] js = new object[argv.Length];
             for (int i = 0; i < argv.Length; i++)
                 js[i] = JSConvert.FromJSVal(script, argv[i]);
-            foreach (MethodInfo data in methods)
+            foreach (MethodInfo candidate in methods)
             {
-                MethodInfo method1 = data;
-                args = ConvertParams(script, obj, js, method1, true);
+                args = ConvertParams(script, obj, js, candidate, true);
                 if (args == null)
                     continue;
-                method = method1;
+                method = candidate;
                 break;
             }
             if (method != null)
                 return method;
-            foreach (MethodInfo data in methods)
+            foreach (MethodInfo candidate in methods)
             {
-                MethodInfo method1 = data;
-                args = ConvertParams(script, obj, js, method1, false);
+                args = ConvertParams(script, obj, js, candidate, false);
                 if (args == null)
                     continue;
-                method = method1;
+                method = candidate;
                 break;
             }
             return method;
@@ -721,24 +718,22 @@ namespace smnetjs
             object[] js = new object[argv.Length];
             for (int i = 0; i < argv.Length; i++)
                 js[i] = JSConvert.FromJSVal(script, argv[i]);
-            foreach (ConstructorInfo info in methods)
+            foreach (ConstructorInfo candidate in methods)
             {
-                ConstructorInfo method1 = info;
-                args = ConvertParams(script, obj, js, method1, true);
+                args = ConvertParams(script, obj, js, candidate, true);
                 if (args == null)
                     continue;
-                method = method1;
+                method = candidate;
                 break;
             }
             if (method != null)
                 return method;
-            foreach (ConstructorInfo info in methods)
+            foreach (ConstructorInfo candidate in methods)
             {
-                ConstructorInfo method1 = info;
-                args = ConvertParams(script, obj, js, method1, false);
+                args = ConvertParams(script, obj, js, candidate, false);
                 if (args == null)
                     continue;
-                method = method1;
+                method = candidate;
                 break;
             }
             return method;

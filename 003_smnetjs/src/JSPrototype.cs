@@ -396,7 +396,7 @@ namespace smnetjs
                             JSObject jsobj = script.Objects.Find((JSObject s)=>s.EmbeddedType == rtype);
                             jsobj.Instances.Add(obj, o);
                             System.Runtime.InteropServices.Marshal.
-                                WriteInt32(rval, (int) JS.OBJECT_TO_JSVAL(obj));
+                                WriteInt32(rval, JS.OBJECT_TO_JSVAL(obj));
                             return true;
                         }
                         else

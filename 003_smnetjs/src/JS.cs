@@ -579,8 +579,8 @@ namespace smnetjs
 		/// Pointers stored in a jsval must be 8-byte aligned so their low three bits are free for
 		/// the tag.
 		/// </summary>
-		public static readonly int JSVAL_ALIGN=JS.JS_BIT(3);
-		public static readonly int JSVAL_TAGMASK=JS.JS_BITMASK(3);
+		public static readonly int JSVAL_ALIGN=JS.JS_BIT(JSVAL_TAGBITS);
+		public static readonly int JSVAL_TAGMASK=JS.JS_BITMASK(JSVAL_TAGBITS);
 
 		/// <summary>
 		/// Tag values match the low three bits of a jsval. 0x06 has the 0x04 bit set, so testing
@@ -669,7 +669,7 @@ namespace smnetjs
 		/// </summary>
 		public static int SPECIAL_TO_JSVAL(int b)
 		{
-			return JSVAL_SETTAG(b << 3, (int)(JSValTag.JSVAL_SPECIAL));
+			return JSVAL_SETTAG(b << JSVAL_TAGBITS, (int)(JSValTag.JSVAL_SPECIAL));
 		}
 
 		/// <summary>
@@ -678,7 +678,7 @@ namespace smnetjs
 		/// </summary>
 		public static bool JSVAL_IS_INT(int v)
 		{
-			return Convert.ToBoolean(v & 0x1);
+			return Convert.ToBoolean(v & (int)(JSValTag.JSVAL_INT));
 		}
 
 		/// <summary>

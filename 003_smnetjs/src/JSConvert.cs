@@ -27,7 +27,7 @@ namespace smnetjs
             {
                 int n = Convert.ToInt32(o);
                 if (n > -0x40000000 && n < 0x40000000)
-                    return (n << 1) | 1;
+                    return (n << 1) | (int) JS.JSValTag.JSVAL_INT;
             }
             if (o is IConvertible && !(o is Enum) && !(o is DateTime) && Type.GetTypeCode(o.GetType()) >= TypeCode.SByte && Type.GetTypeCode(o.GetType()) <= TypeCode.Decimal)
             {
@@ -61,7 +61,7 @@ namespace smnetjs
                 case JS.JSValTag.JSVAL_STRING:
                     return Marshal.PtrToStringAnsi(JS.JS_GetStringBytes((IntPtr) JS.JSVAL_CLRTAG(v)));
                 case JS.JSValTag.JSVAL_SPECIAL:
-                    return (v >> 3) != 0;
+                    return (v >> JS.JSVAL_TAGBITS) != 0;
                 case JS.JSValTag.JSVAL_OBJECT:
                     foreach (JSObject jsobj in script.Objects)
                     {

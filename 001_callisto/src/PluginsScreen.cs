@@ -540,8 +540,8 @@ namespace callisto
             if (System.Text.RegularExpressions.Regex.IsMatch(output, "\x03|\x05", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 output = System.Text.RegularExpressions.Regex.Replace(output, "(\x03|\x05)[0-9]{2}", "");
             output = output.Replace("\x06", ""); //BOLD
-            output = output.Replace("\x07", ""); //ITALIC
-            output = output.Replace("\t", ""); //UNDERLINE
+            output = output.Replace("\x07", ""); //UNDERLINE
+            output = output.Replace("\t", ""); //ITALIC
             output = output.Replace("\x02", ""); //STRIKE
             output = output.Replace("\xAD", ""); //REVERSE
 

@@ -1,5 +1,5 @@
 /*
- * Stand-in for js32.dll, the native JavaScript engine (old SpiderMonkey C API) that 003_smnetjs
+ * Stand-in for js32.dll, the native JavaScript engine (old SpiderMonkey C API) that smnetjs
  * calls through DllImport. It exports only the JS_* functions smnetjs calls and hands the work to
  * Duktape, compiled into this library from the source of Debian's duktape-dev
  * (/usr/share/duktape/duktape.c) with the execution-timeout hook switched on.
